@@ -1,0 +1,48 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using CyleTix.Desktop.ViewModels;
+
+namespace CyleTix.Desktop.Views;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+        // Runs on Opened so ActualTransparencyLevel holds the level the platform granted; it is
+        // read only once, so later changes are not reapplied.
+        Opened += (_, _) => ApplyVibrancy();
+    }
+
+    private void ApplyVibrancy()
+    {
+        // On Windows 11 / macOS with an "acrylic" or "mica" transparency level, the native
+        // surface already blurs what's behind us, so a fully transparent window base gives the
+        // whole app a frosted-glass feel. We push that only when the platform actually supports
+        // it, otherwise we keep the solid page-background fallback (XAML default).
+        WindowTransparencyLevel level = ActualTransparencyLevel;
+        if (level == WindowTransparencyLevel.AcrylicBlur
+            || level == WindowTransparencyLevel.Blur
+            || level == WindowTransparencyLevel.Mica)
+        {
+            Background = Brushes.Transparent;
+            // Slightly tint the sidebar so it still reads as a distinct navy region even over a
+            // light desktop behind the window.
+            Sidebar.Background = new SolidColorBrush(Color.Parse("#042C53"), 0.94);
+            // The content canvas gets a translucent wash of the app background so the frosted
+            // surface reads as cohesive with the rest of the app.
+            if (this.FindResource("AppBackground") is ISolidColorBrush appBg)
+                ContentBackdrop.Background = new SolidColorBrush(appBg.Color, 0.90);
+        }
+    }
+
+    private void OnHeaderPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        // Only a left press starts the move; with the client area extended into the title bar,
+        // this logo header serves as the drag handle.
+        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            BeginMoveDrag(e);
+    }
+}
