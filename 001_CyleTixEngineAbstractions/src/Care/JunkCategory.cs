@@ -6,8 +6,8 @@ public sealed record JunkCategory(
     string Title,
     string Description,
     IReadOnlyList<string> Paths,
-    TimeSpan? OlderThan,
-    bool DefaultSelected)
+    TimeSpan? OlderThan = null,
+    bool DefaultSelected = false)
 {
     /// <summary>
     /// Defaults to an empty list, so callers need no null check.

@@ -27,22 +27,22 @@ public sealed class JunkCleaner
         {
             new JunkCategory("caches", "App caches",
                 "Files apps keep to start faster. They are rebuilt automatically.",
-                new[] { P("Library/Caches") }, OlderThan: null, OwnedByUserOnly: true),
+                new[] { P("Library/Caches") }, OlderThan: null) { OwnedByUserOnly = true },
 
-            new JunkCategory("logs", "Log files", "Diagnostic logs written by apps.", new[] { P("Library/Logs") }, OlderThan: TimeSpan.FromDays(7), OwnedByUserOnly: true),
+            new JunkCategory("logs", "Log files", "Diagnostic logs written by apps.", new[] { P("Library/Logs") }, OlderThan: TimeSpan.FromDays(7)) { OwnedByUserOnly = true },
 
-            new JunkCategory("temp", "Temporary files", "Temporary files older than 3 days.", new[] { _tmp }, OlderThan: TimeSpan.FromDays(3), OwnedByUserOnly: true),
+            new JunkCategory("temp", "Temporary files", "Temporary files older than 3 days.", new[] { _tmp }, OlderThan: TimeSpan.FromDays(3)) { OwnedByUserOnly = true },
 
-            new JunkCategory("crash", "Crash reports", "Old crash and diagnostic reports.", new[] { P("Library/Logs/DiagnosticReports") }, OlderThan: TimeSpan.FromDays(14), OwnedByUserOnly: true),
+            new JunkCategory("crash", "Crash reports", "Old crash and diagnostic reports.", new[] { P("Library/Logs/DiagnosticReports") }, OlderThan: TimeSpan.FromDays(14)) { OwnedByUserOnly = true },
 
             new JunkCategory("browser", "Browser caches",
                 "Safari, Chrome, Edge, Firefox and Brave download caches (not history, passwords or cookies).",
                 new[] { P("Library/Caches/com.apple.Safari"), P("Library/Caches/Google/Chrome"), P("Library/Caches/Microsoft Edge"), P("Library/Caches/Firefox"), P("Library/Caches/BraveSoftware") },
-                OlderThan: null, OwnedByUserOnly: false),
+                OlderThan: null),
 
-            new JunkCategory("xcode", "Developer build data", "Xcode DerivedData and old simulator caches.", new[] { P("Library/Developer/Xcode/DerivedData"), P("Library/Developer/CoreSimulator/Caches") }, OlderThan: null, OwnedByUserOnly: false),
+            new JunkCategory("xcode", "Developer build data", "Xcode DerivedData and old simulator caches.", new[] { P("Library/Developer/Xcode/DerivedData"), P("Library/Developer/CoreSimulator/Caches") }, OlderThan: null),
 
-            new JunkCategory("trash", "Trash", "Items you already moved to the Trash.", new[] { P(".Trash") }, OlderThan: null, OwnedByUserOnly: false),
+            new JunkCategory("trash", "Trash", "Items you already moved to the Trash.", new[] { P(".Trash") }, OlderThan: null),
         };
     }
 

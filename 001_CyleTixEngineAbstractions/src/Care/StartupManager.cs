@@ -83,7 +83,7 @@ public sealed class StartupManager(
             var runAtLoad = Value(dict, "RunAtLoad")?.Name.LocalName == "true";
             var disabledKey = Value(dict, "Disabled")?.Name.LocalName == "true";
             return new StartupItem(label, program, plist, scope, Enabled: enabled && !disabledKey,
-                RunsAtLogin: runAtLoad, kind);
+                RunAtLoad: runAtLoad, kind);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or XmlException)
         {

@@ -6,7 +6,7 @@ namespace CyleTix.Engine.Abstractions.Licensing;
 public enum LicenceStatus
 {
     NotActivated, Active, Trial, Expired, Blocked, Invalid,
-    DeviceLimit, ProductNotAllowed, ServerError, RecheckRequired
+    DeviceLimit, ProductNotAllowed, ServerError, RecheckRequired, ExpiredPendingRenewal
 }
 
-public enum TrialStatus { Active, Expired, TamperLocked }
+public enum TrialStatus { Active, Expired, TamperLocked, Degraded }

@@ -33,7 +33,7 @@ public sealed class TrialClient
         _appVersion = appVersion;
         // An explicit url takes precedence over CYLETIX_TRIAL_URL; the two built-in hosts are
         // passed along as defaults.
-        _urls = CyleTix.Engine.Abstractions.ActivationClient.Endpoints(url
+        _urls = ActivationClient.Endpoints(url
             ?? Environment.GetEnvironmentVariable("CYLETIX_TRIAL_URL"),
             DefaultTrialUrl, FallbackTrialUrl);
     }

@@ -25,21 +25,6 @@ public sealed record TrialState(
     bool TamperDetected);
 
 /// <summary>
-/// A server-issued trial ticket.
-/// </summary>
-public sealed record ServerTrial(
-    bool Ok,
-    bool Active,
-    DateTime FirstSeenUtc,
-    DateTime ExpiryUtc,
-    DateTime ServerNowUtc,
-    int DaysRemaining)
-{
-    /// <summary>Server unreachable.</summary>
-    public static readonly ServerTrial None = new(false, false, default, default, default, 0);
-}
-
-/// <summary>
 /// Anti-clock-rollback trial validation. Callers pass the wall clock in and a prior
 /// record (or null for first run).
 /// </summary>

@@ -2,17 +2,6 @@ using System.Text.Json;
 
 namespace CyleTix.Engine.Abstractions.Licensing;
 
-/// <summary>Device-local trial record. Untrusted as a TIMER; used as a cache/fallback.</summary>
-public sealed record TrialState(
-    string Product, string HwId, DateTime FirstSeenLocalUtc,
-    DateTime ExpiryUtc, DateTime LastObservedUtc);
-
-public enum TrialStatus { Active, Expired, Invalid }
-
-public sealed record TrialDecision(
-    TrialStatus Status, int DaysRemaining, bool TamperFlag,
-    DateTime EffectiveNowUtc, DateTime ExpiryUtc);
-
 /// <summary>
 /// Persists the trial record:
 ///   - first_seen and expiry are stored ABSOLUTE (UTC), never as a counter;
@@ -58,7 +47,7 @@ public sealed class TrialStore
         // otherwise TrialGuard decides from the local clock.
         var (decision, next) = TrialGuard.Evaluate(
             prior, now, hw,
-            serverOk: s.Ok && s.ServerNowUtc > DateTime.MinValue,
+            serverVerified: s.Ok && s.ServerNowUtc > DateTime.MinValue,
             serverNowUtc: s.Ok && s.ServerNowUtc > DateTime.MinValue ? s.ServerNowUtc : null);
 
         // Adopt the server's absolute timeline when it is authoritative.

@@ -55,7 +55,7 @@ public static class LinuxJunk
                 "Files apps keep in ~/.cache to start faster. They are rebuilt "
                     + "automatically. Browser and AI caches are listed separately.",
                 new[] { dotCache },
-                Selected: true)
+                DefaultSelected: true)
             { Excluded = new[] { thumbnails }.Concat(browsers).Concat(ai).ToList() },
 
             new JunkCategory(
@@ -63,7 +63,7 @@ public static class LinuxJunk
                 "Thumbnail cache",
                 "Picture previews made by the file manager (~/.cache/thumbnails).",
                 new[] { thumbnails },
-                Selected: true),
+                DefaultSelected: true),
 
             new JunkCategory(
                 "temp",
@@ -72,7 +72,7 @@ public static class LinuxJunk
                     + "files are never touched.",
                 new[] { tempPath },
                 TimeSpan.FromDays(3),
-                Selected: true)
+                DefaultSelected: true)
             { OwnedByUserOnly = true },
 
             new JunkCategory(

@@ -228,7 +228,7 @@ public sealed class LinuxStartupManager : IStartupManager
         return null;
     }
 
-    public (bool Ok, string Message) SetEnabled(StartupItem item, bool enable)
+    public (bool Success, string Message) SetEnabled(StartupItem item, bool enable)
     {
         if (!item.CanToggle)
             return (false, "System services can only be changed by an administrator (sudo systemctl disable <name>).");

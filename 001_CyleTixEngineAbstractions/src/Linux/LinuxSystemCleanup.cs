@@ -4,12 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace CyleTix.Engine.Abstractions.Linux;
 
-/// <summary>
-/// One row of the `docker system df` table. Total and Active are the counts from the second and
-/// third columns, and both sizes are in bytes.
-/// </summary>
-public sealed record DockerUsage(string Type, int Total, int Active, long SizeBytes, long ReclaimableBytes);
-
 /// Linux system cleanup: measures and reclaims package caches, the systemd
 /// journal and unused Docker data.
 public static class LinuxSystemCleanup
@@ -163,7 +157,7 @@ public static class LinuxSystemCleanup
                 "systemd keeps old log messages. Vacuuming keeps the last 14 days.",
                 used, used is long u ? Size(u) + " (the part visible to you)"
                                      : "Size not readable without administrator rights",
-                Reclaimable: true, "Keep last 14 days", true));
+                CanClean: true, "Keep last 14 days", true));
         }
 
         if (LinuxCommand.Exists("docker"))
@@ -181,7 +175,7 @@ public static class LinuxSystemCleanup
                     "Stopped containers, unused networks, dangling images and build cache. " +
                     "Volumes are never removed.",
                     reclaim, Size(reclaim) + " reclaimable of " + Size(total),
-                    Reclaimable: reclaim > 0, "Prune (keeps volumes)", false));
+                    CanClean: reclaim > 0, "Prune (keeps volumes)", false));
             }
             else
             {

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Runtime.Versioning;
-using CyleTix.Engine.Abstractions.Windows;
 
 namespace CyleTix.Engine.Abstractions.Linux;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using CyleTix.Engine.Abstractions.Platform;
 
 namespace CyleTix.Engine.Abstractions.Linux;
 
@@ -61,14 +60,14 @@ public sealed class PersistenceScanner
         {
             string? text = LinuxCommand.ReadText(path, 512 * 1024);
             if (text is not null)
-                results.AddRange(PersistenceRules.CheckCrontab(text, path, requiresUserField: true));
+                results.AddRange(PersistenceRules.CheckCrontab(text, path, systemFormat: true));
         }
         foreach (string path in FilesIn(R("/var/spool/cron/crontabs"))
                      .Concat(FilesIn(R("/var/spool/cron"))))
         {
             string? text = LinuxCommand.ReadText(path, 512 * 1024);
             if (text is not null)
-                results.AddRange(PersistenceRules.CheckCrontab(text, path, requiresUserField: false));
+                results.AddRange(PersistenceRules.CheckCrontab(text, path, systemFormat: false));
         }
         if (RunCommands)
         {
@@ -77,7 +76,7 @@ public sealed class PersistenceScanner
             CommandResult? crontab = LinuxCommand.Run("crontab", new[] { "-l" }, 5000);          // current user
             if (crontab is { Ok: true })
                 results.AddRange(PersistenceRules.CheckCrontab(crontab.StdOut,
-                    "crontab -l (your crontab)", requiresUserField: false));
+                    "crontab -l (your crontab)", systemFormat: false));
         }
 
         // Cancellation is checked only between sections, so a section already started runs to its
@@ -113,7 +112,7 @@ public sealed class PersistenceScanner
                 results.Add(new SecurityFinding(
                     hits.Max(h => h.Severity),
                     "Suspicious autostart entry",
-                    string.Join("; ", hits.Select(h => h.Reason)) + ": " + cmd,
+                    string.Join("; ", hits.Select(h => h.Why)) + ": " + cmd,
                     path));
         }
 

@@ -81,7 +81,7 @@ public static class ShieldStatusReader
                 Pid: (int)(JsonRead.Long(root, "pid") ?? 0),
                 StartedUtc: JsonRead.Time(root, "startedUtc", "started_utc", "started"),
                 EngineVersion: JsonRead.Str(root, "engineVersion", "engine_version"),
-                DefinitionsVersion: JsonRead.Str(root, "definitions", "definitionsVersion"),
+                Definitions: JsonRead.Str(root, "definitions", "definitionsVersion"),
                 Watched: watched,
                 Scanned: JsonRead.Long(root, "scanned") ?? 0,
                 Detections: JsonRead.Long(root, "detections") ?? 0,

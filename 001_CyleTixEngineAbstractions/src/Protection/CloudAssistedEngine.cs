@@ -36,6 +36,9 @@ public sealed partial class CloudAssistedEngine :
     public CyleTix.Engine.Abstractions.Engine.IScanEngine Inner => _inner;
     public ThreatCloudClient Cloud => _cloud;
 
+    /// <summary>True for the executable, archive and script types that the cloud is asked about.</summary>
+    static bool IsRisky(string path) => RiskyExt.Contains(Path.GetExtension(path));
+
     /// <summary>How many flagged-safe files were checked against the cloud on this instance.</summary>
     public int CloudChecks => _checks;
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using CyleTix.Engine.Abstractions.Linux;
 
 namespace CyleTix.Engine.Abstractions.Protection;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CyleTix.Engine.Abstractions.Detection;
 
 namespace CyleTix.Engine.Abstractions.Protection;
 

@@ -376,7 +376,7 @@ public sealed class ProtectionHost : IDisposable
                     }
                 }
                 OnEvent(new ProtectionEvent(DateTimeOffset.UtcNow,
-                    moved ? ProtectionEventKind.Quarantined : ProtectionEventKind.Threat,
+                    moved ? ProtectionEventKind.Quarantined : ProtectionEventKind.Detected,
                     "USB protection", f.Path, f.Detection,
                     $"Threat on {v.Name}: {Path.GetFileName(f.Path)} ({f.Detection})"
                     + (moved ? " — moved to the Vault." : "")));
@@ -404,7 +404,7 @@ public sealed class ProtectionHost : IDisposable
             _history.Add(e);
         _log(e.Source, e.Message);
 
-        var notify = e.Kind is ProtectionEventKind.Threat or ProtectionEventKind.Quarantined
+        var notify = e.Kind is ProtectionEventKind.Detected or ProtectionEventKind.Quarantined
             or ProtectionEventKind.QuarantineFailed or ProtectionEventKind.RansomwareSuspected;
         if (notify || e.Kind == ProtectionEventKind.VolumeMounted)
         {
@@ -422,7 +422,7 @@ public sealed class ProtectionHost : IDisposable
             {
                 ProtectionEventKind.Quarantined when e.Path is not null
                     => $"{Path.GetFileName(e.Path)} ({e.Detection}) was moved to the Vault.",
-                ProtectionEventKind.Threat when e.Path is not null
+                ProtectionEventKind.Detected when e.Path is not null
                     => $"{Path.GetFileName(e.Path)} ({e.Detection}) — open CyleTix to remove it.",
                 _ => e.Message
             };
@@ -513,7 +513,7 @@ public sealed class ProtectionHost : IDisposable
                            == QuarantineOutcome.Quarantined;
             if (done) quarantined++;
             OnEvent(new ProtectionEvent(DateTimeOffset.UtcNow,
-                done ? ProtectionEventKind.Quarantined : ProtectionEventKind.Threat,
+                done ? ProtectionEventKind.Quarantined : ProtectionEventKind.Detected,
                 "Scheduled scan", f.Path, f.Detection,
                 $"Scheduled scan found {Path.GetFileName(f.Path)} ({f.Detection})"
                 + (done ? " — moved to the Vault." : ".")));
@@ -620,7 +620,7 @@ public sealed class ProtectionHost : IDisposable
                     // other action map to Threat.
                     var kind = action == "quarantined" ? ProtectionEventKind.Quarantined
                         : S("event") == "ransomware" ? ProtectionEventKind.RansomwareSuspected
-                        : ProtectionEventKind.Threat;
+                        : ProtectionEventKind.Detected;
                     // The timestamp is the import time, not the time the extension logged the
                     // event.
                     OnEvent(new ProtectionEvent(DateTimeOffset.UtcNow, kind,

@@ -11,5 +11,6 @@ public interface INotifier
 public enum ProtectionEventKind
 {
     Detected, Quarantined, QuarantineFailed, VolumeMounted, VolumeRemoved,
-    RansomwareSuspected, WebBlocked, Started, Stopped, Error
+    RansomwareSuspected, WebBlocked, Started, Stopped, Error,
+    ThreatCheck, ThreatDenied
 }

@@ -124,6 +124,24 @@ public sealed partial class RansomwareGuard : IDisposable
             Alert(path, $"{_changes.Count} files changed in {_opt.Window.TotalSeconds:0} s and {encrypted} of {checkedCount} checked now look encrypted.");
     }
 
+    /// <summary>Shannon entropy, in bits per byte, of a file's first 64 KiB; null when it cannot be read.</summary>
+    public static double? Entropy(string path)
+    {
+        try
+        {
+            using var f = File.OpenRead(path);
+            var buf = new byte[64 * 1024];
+            int n = f.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false);
+            var counts = new int[256];
+            for (int i = 0; i < n; i++) counts[buf[i]]++;
+            double h = 0;
+            foreach (var c in counts)
+                if (c > 0) { double p = (double)c / n; h -= p * Math.Log2(p); }
+            return h;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+    }
+
     private static bool IsNaturallyCompressed(string p) => Path.GetExtension(p).ToLowerInvariant() is
         ".zip" or ".jpg" or ".jpeg" or ".png" or ".heic" or ".webp" or ".mp4" or ".mov" or ".m4a" or ".mp3" or
         ".pdf" or ".docx" or ".xlsx" or ".pptx" or ".pages" or ".numbers" or ".key" or ".dmg" or ".gz" or ".xz" or ".7z";

@@ -342,7 +342,7 @@ public sealed class RealtimeMonitor : IDisposable
                 continue;
             }
             var act = _vault.Quarantine(r.Path, detection, r.Sha256);
-            if (act.Outcome == QuarantineOutcome.Succeeded)
+            if (act.Outcome == QuarantineOutcome.Quarantined)
                 Raise(ProtectionEventKind.Quarantined, r.Path, detection,
                       $"Threat blocked and moved to the Vault: {Path.GetFileName(r.Path)} ({detection})");
             else if (act.Outcome != QuarantineOutcome.Skipped)

@@ -4,9 +4,6 @@ using System.Text.Json;
 
 namespace CyleTix.Engine.Abstractions.Protection;
 
-/// <summary>Reputation verdict from the cloud database.</summary>
-public enum CloudVerdict { Malicious, Clean, Unknown, Unavailable }
-
 /// <summary>
 /// Online lookup against the threat cloud: sends only a file's SHA-256 and reads back a
 /// verdict from the central database; no file contents are uploaded. Fails soft: on any

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Threading;
 
 namespace CyleTix.Engine.Abstractions.Protection;
@@ -34,6 +35,25 @@ public sealed partial class VolumeMonitor : IDisposable
         if (OperatingSystem.IsMacOS()) return ["/Volumes"];
         if (OperatingSystem.IsLinux()) return ["/media", "/run/media", "/mnt"];
         return [];
+    }
+
+    /// <summary>The volumes mounted below the watched roots now (on Linux, real disk file systems only).</summary>
+    public IReadOnlyList<VolumeInfo> Current()
+    {
+        var list = new List<VolumeInfo>();
+        foreach (var d in DriveInfo.GetDrives())
+        {
+            var mount = d.RootDirectory.FullName.TrimEnd('/');
+            if (!_roots.Any(r => mount.StartsWith(r.TrimEnd('/') + "/", StringComparison.Ordinal))) continue;
+            try
+            {
+                if (!d.IsReady || (OperatingSystem.IsLinux() && !Linux.LinuxMounts.DiskFileSystems.Contains(d.DriveFormat))) continue;
+                list.Add(new VolumeInfo(mount, string.IsNullOrEmpty(d.VolumeLabel) ? Path.GetFileName(mount) : d.VolumeLabel,
+                    d.TotalSize, d.AvailableFreeSpace, d.DriveFormat));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* gone or denied: skip it */ }
+        }
+        return list;
     }
 
     /// <summary>Start polling. Existing volumes are recorded but not reported unless asked.</summary>
