@@ -209,7 +209,7 @@ public sealed class SmokeRunner
                 : Engine.Abstractions.Engine.TestMarker.Bytes);
 
             await _vm.Navigate("scan");
-            var summary = await _vm.Scan.StartScanAsync(Engine.Abstractions.Settings.ScanKind.File,
+            var summary = await _vm.Scan.StartScanAsync(Engine.Abstractions.Settings.ScanKind.Custom,
                 new[] { fixture });
             await Settle(600);
 

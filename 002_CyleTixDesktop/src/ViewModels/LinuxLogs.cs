@@ -17,7 +17,7 @@ public static class LinuxLogs
     /// </summary>
     public static IEnumerable<(DateTimeOffset Time, string Source, string Message, string Detail)> Rows()
     {
-        foreach (var e in ShieldStatusReader.ReadEvents(top: 500))
+        foreach (var e in ShieldStatusReader.ReadEvents(max: 500))
         {
             var quarantined = e.Action.Contains("quarantin", StringComparison.OrdinalIgnoreCase);
             yield return (

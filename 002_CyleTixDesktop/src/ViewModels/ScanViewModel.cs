@@ -140,7 +140,7 @@ public sealed partial class ScanViewModel : ViewModelBase
             var summary = await S.Engine.ScanAsync(scopes, progress,
                 r =>
                 {
-                    if (r.Verdict != ScanVerdict.Threat) return;
+                    if (r.Verdict != ScanVerdict.Infected) return;
                     // Scope roots are only filtered by prefix above, so files under an excluded
                     // folder inside a scanned root still arrive here and must be dropped per
                     // result.
@@ -216,7 +216,7 @@ public sealed partial class ScanViewModel : ViewModelBase
                     row.State = "Quarantined";
                     row.IsHandled = true;
                     break;
-                case QuarantineOutcome.AlreadyGone:
+                case QuarantineOutcome.Skipped:
                     removed++;
                     row.State = "Already removed";
                     row.IsHandled = true;

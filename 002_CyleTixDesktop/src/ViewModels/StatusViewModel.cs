@@ -60,8 +60,8 @@ public sealed partial class StartupRow : ObservableObject
     /// </summary>
     public string ScopeText => Item.ScopeNote ?? Item.Scope switch
     {
-        StartupScope.CurrentUser => "This user",
-        StartupScope.MachineWide => "All users (read-only)",
+        StartupScope.User => "This user",
+        StartupScope.AllUsers => "All users (read-only)",
         _ => "System service (read-only)",
     };
     public bool CanToggle => Item.CanToggle;
@@ -69,6 +69,6 @@ public sealed partial class StartupRow : ObservableObject
     /// Only Linux system services say "Starts at boot". The disabled wording also differs by
     /// platform.
     /// </summary>
-    public string StateText => Item.Enabled ? (OperatingSystem.IsLinux() && Item.Scope == StartupScope.SystemService ? "Starts at boot" : "Starts at login") : (OperatingSystem.IsLinux() ? "Disabled" : "Disabled by CyleTix");
+    public string StateText => Item.Enabled ? (OperatingSystem.IsLinux() && Item.Scope == StartupScope.System ? "Starts at boot" : "Starts at login") : (OperatingSystem.IsLinux() ? "Disabled" : "Disabled by CyleTix");
     public string ActionText => Item.Enabled ? "Disable" : "Enable";
 }

@@ -251,7 +251,7 @@ public sealed partial class UpdatesViewModel : ViewModelBase
             SignatureText = "Valid signed / " + r.SignerName;
             SignatureBrush = Brush.Parse("#1D9E75");
         }
-        else if (r.State == UpdateState.Corrupt)
+        else if (r.State == UpdateState.SignatureInvalid)
         {
             SignatureText = "Signature NOT valid — update refused";
             SignatureBrush = Brush.Parse("#D7443E");

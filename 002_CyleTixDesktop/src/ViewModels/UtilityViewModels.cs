@@ -117,12 +117,12 @@ public sealed partial class LicenceViewModel : ViewModelBase
             // message.
             Message = r.Status switch
             {
-                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Licensed or CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Trial => "Activated. Thank you for choosing CyleTix.",
-                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.NotFound => "This licence key was not recognised.",
+                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Active or CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Trial => "Activated. Thank you for choosing CyleTix.",
+                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Invalid => "This licence key was not recognised.",
                 CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Expired => "This licence key has expired. Please renew.",
                 CyleTix.Engine.Abstractions.Licensing.LicenceStatus.Blocked => "This licence key is blocked. Please contact support@vendor.example.",
-                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.SeatLimitReached => "Activation failed — device limit reached. Deactivate a device in My Account, or contact support.",
-                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.WrongProduct => "This key is not for CyleTix Total Security.",
+                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.DeviceLimit => "Activation failed — device limit reached. Deactivate a device in My Account, or contact support.",
+                CyleTix.Engine.Abstractions.Licensing.LicenceStatus.ProductNotAllowed => "This key is not for CyleTix Total Security.",
                 _ => "Could not reach the activation server. Check your internet connection and try again.",
             };
             // The key is saved and the input cleared only on a licensed result, so a rejected key

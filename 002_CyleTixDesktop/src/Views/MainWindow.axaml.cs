@@ -14,6 +14,8 @@ public partial class MainWindow : Window
         // Runs on Opened so ActualTransparencyLevel holds the level the platform granted; it is
         // read only once, so later changes are not reapplied.
         Opened += (_, _) => ApplyVibrancy();
+        // Protection held inside the app stops with the window.
+        Closed += (_, _) => (DataContext as MainWindowViewModel)?.Dispose();
     }
 
     private void ApplyVibrancy()
