@@ -155,3 +155,48 @@ public static partial class MacNative
         catch (Exception) { return null; }
     }
 }
+
+// The calls into the native library: each looks up the named export and returns the fallback
+// when the library or the export is missing (always so on Linux). Strings go as UTF-8.
+public static unsafe partial class MacNative
+{
+    private static int Call0(string export, int fallback)
+    {
+        var f = Fn(export);
+        return f == 0 ? fallback : ((delegate* unmanaged<int>)f)();
+    }
+
+    private static int CallI(string export, int a, int fallback)
+    {
+        var f = Fn(export);
+        return f == 0 ? fallback : ((delegate* unmanaged<int, int>)f)(a);
+    }
+
+    private static int CallS(string export, string a, int fallback)
+    {
+        var f = Fn(export);
+        if (f == 0) return fallback;
+        var pa = Marshal.StringToCoTaskMemUTF8(a);
+        try { return ((delegate* unmanaged<nint, int>)f)(pa); }
+        finally { Marshal.FreeCoTaskMem(pa); }
+    }
+
+    private static int CallSS(string export, string a, string b, int fallback)
+    {
+        var f = Fn(export);
+        if (f == 0) return fallback;
+        var pa = Marshal.StringToCoTaskMemUTF8(a);
+        var pb = Marshal.StringToCoTaskMemUTF8(b);
+        try { return ((delegate* unmanaged<nint, nint, int>)f)(pa, pb); }
+        finally { Marshal.FreeCoTaskMem(pa); Marshal.FreeCoTaskMem(pb); }
+    }
+
+    private static int CallSI(string export, string a, int b, int fallback)
+    {
+        var f = Fn(export);
+        if (f == 0) return fallback;
+        var pa = Marshal.StringToCoTaskMemUTF8(a);
+        try { return ((delegate* unmanaged<nint, int, int>)f)(pa, b); }
+        finally { Marshal.FreeCoTaskMem(pa); }
+    }
+}
