@@ -35,7 +35,7 @@ public partial class MainWindow : Window
             Sidebar.Background = new SolidColorBrush(Color.Parse("#042C53"), 0.94);
             // The content canvas gets a translucent wash of the app background so the frosted
             // surface reads as cohesive with the rest of the app.
-            if (this.FindResource("AppBackground") is ISolidColorBrush appBg)
+            if (this.FindResource(ActualThemeVariant, "AppBackground") is ISolidColorBrush appBg)
                 ContentBackdrop.Background = new SolidColorBrush(appBg.Color, 0.90);
         }
     }
