@@ -23,6 +23,12 @@ public sealed partial class PerformanceViewModel : ViewModelBase
     [ObservableProperty] private bool _canClean;
     [ObservableProperty] private bool _confirmClean;
 
+    /// <summary>Any job of this page is running: junk, folders, the updates check or system cleanup.</summary>
+    public bool IsRunningStatus => IsBusy || UpdatesBusy || SystemCleanupBusy;
+
+    /// <summary>Nothing has been measured yet, so the page shows what cleaning can win.</summary>
+    public bool ShowCleanHighlights => !CanClean;
+
     private readonly MainWindowViewModel _main;
     private readonly JunkCleaner _cleaner;
     private readonly IStartupManager _startup;
@@ -134,8 +140,11 @@ public sealed partial class PerformanceViewModel : ViewModelBase
             IsBusy = false;
         }
 
-        // Re-measuring afterwards shows what is left and re-enables Clean.
+        // Re-measuring afterwards shows what is left and re-enables Clean; Analyze clears the
+        // message, so the bytes freed are put back.
+        var freed = JunkMessage;
         await Analyze();
+        JunkMessage = freed;
     }
 
     /// <summary>

@@ -1,9 +1,12 @@
 using System;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CyleTix.Desktop.Localization;
@@ -28,6 +31,7 @@ public partial class PerformanceView : UserControl
         scroll.Content = page;
 
         page.Children.Add(BuildHeader());
+        page.Children.Add(BuildStates());
         page.Children.Add(BuildDiskCard());
         page.Children.Add(BuildJunkCard());
         page.Children.Add(BuildUpdatesCard());
@@ -36,6 +40,38 @@ public partial class PerformanceView : UserControl
         page.Children.Add(BuildStorageCard());
 
         Content = scroll;
+    }
+
+    private Border StatusRow = null!;
+    private Border EmptyState = null!;
+    private Border BusyOverlay = null!;
+    private IllustratedState IllustratedState = null!;
+
+    /// <summary>
+    /// The running-job row, then one spot where the empty-state card and the busy card share a
+    /// cell under the illustration that Refresh sets.
+    /// </summary>
+    private Control BuildStates()
+    {
+        StatusRow = new Border { Child = new ProgressBar { IsIndeterminate = true } };
+        StatusRow.Child.Classes.Add("thin");
+
+        EmptyState = Card(new Panel(), tight: false);
+
+        var busyBar = new ProgressBar { IsIndeterminate = true, VerticalAlignment = VerticalAlignment.Bottom };
+        busyBar.Classes.Add("thin");
+        BusyOverlay = Card(busyBar, tight: true);
+
+        IllustratedState = new IllustratedState { Margin = new Thickness(20) };
+
+        var states = new StackPanel { Spacing = 8 };
+        states.Children.Add(StatusRow);
+        var cell = new Panel();
+        cell.Children.Add(EmptyState);
+        cell.Children.Add(BusyOverlay);
+        cell.Children.Add(IllustratedState);
+        states.Children.Add(cell);
+        return states;
     }
 
     private static Control BuildHeader()
@@ -67,11 +103,11 @@ public partial class PerformanceView : UserControl
         usage.Bind(ProgressBar.ValueProperty, new Binding("DiskUsedFraction"));
         info.Children.Add(usage);
 
-        info.Children.Add(BoundText("DiskSummary", "muted"));
+        info.Children.Add(BoundText("DiskText", "muted"));
 
-        var note = BoundText("DiskNote", "muted");
+        var note = BoundText("VolumesText", "muted");
         // The note is collapsed when DiskNote is null or empty, so an empty line adds no spacing.
-        note.Bind(Visual.IsVisibleProperty, new Binding("DiskNote") { Converter = StringConverters.IsNotNullOrEmpty });
+        note.Bind(Visual.IsVisibleProperty, new Binding("VolumesText") { Converter = StringConverters.IsNotNullOrEmpty });
         info.Children.Add(note);
         grid.Children.Add(info);
 
@@ -98,7 +134,7 @@ public partial class PerformanceView : UserControl
         var titles = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(titles, 1);
         titles.Children.Add(LocalizedText("perf.tab.cleanup", "h2"));
-        titles.Children.Add(BoundText("JunkSummary", "muted"));
+        titles.Children.Add(BoundText("JunkTotal", "muted"));
         grid.Children.Add(titles);
 
         var actions = new StackPanel
@@ -109,7 +145,7 @@ public partial class PerformanceView : UserControl
         };
         Grid.SetColumn(actions, 2);
 
-        var analyze = LocalizedButton("ai.analyze", "secondary", "AnalyzeJunkCommand");
+        var analyze = LocalizedButton("ai.analyze", "secondary", "AnalyzeCommand");
         // The leading "!" negates the bound value in Avalonia binding syntax. IsBusy also disables
         // confirm and folder measuring, so these actions are blocked while any one of them runs.
         analyze.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
@@ -117,21 +153,21 @@ public partial class PerformanceView : UserControl
 
         // Clean and confirm both run CleanJunkCommand. Only one of them is visible at a time,
         // depending on IsConfirmingClean.
-        var clean = LocalizedButton("scan.result.clean", "primary", "CleanJunkCommand");
-        clean.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingClean"));
+        var clean = LocalizedButton("scan.result.clean", "primary", "CleanCommand");
+        clean.Bind(Visual.IsVisibleProperty, new Binding("!ConfirmClean"));
         // Clean is gated on HasJunk alone, while confirm is gated on IsBusy.
-        clean.Bind(InputElement.IsEnabledProperty, new Binding("HasJunk"));
+        clean.Bind(InputElement.IsEnabledProperty, new Binding("CanClean"));
         actions.Children.Add(clean);
 
-        var confirm = LocalizedButton("mac.confirm_clean", "danger", "CleanJunkCommand");
-        confirm.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingClean"));
+        var confirm = LocalizedButton("mac.confirm_clean", "danger", "CleanCommand");
+        confirm.Bind(Visual.IsVisibleProperty, new Binding("ConfirmClean"));
         confirm.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
         actions.Children.Add(confirm);
         grid.Children.Add(actions);
 
         body.Children.Add(CardHead(grid));
         body.Children.Add(BusyBar("IsBusy", new Thickness(20, 8, 20, 0)));
-        body.Children.Add(RowList<JunkRow>("JunkRows", BuildJunkRowItem));
+        body.Children.Add(RowList<JunkRow>("Junk", BuildJunkRowItem));
         body.Children.Add(CardFoot("JunkMessage"));
 
         return Card(body, tight: true);
@@ -153,19 +189,19 @@ public partial class PerformanceView : UserControl
         var badge = new Border();
         badge.Classes.Add("pill");
         badge.Classes.Add("solid");
-        badge.Bind(Border.BackgroundProperty, new Binding("UpdatesBadgeBrush"));
+        badge.Bind(Border.BackgroundProperty, new Binding("UpdatesBrush"));
         // The badge is hidden while UpdatesBadge is null or empty, so an empty pill never shows.
-        badge.Bind(Visual.IsVisibleProperty, new Binding("UpdatesBadge") { Converter = StringConverters.IsNotNullOrEmpty });
+        badge.Bind(Visual.IsVisibleProperty, new Binding("UpdatesState") { Converter = StringConverters.IsNotNullOrEmpty });
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("UpdatesBadge"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("UpdatesState"));
         badge.Child = badgeText;
         titleRow.Children.Add(badge);
         info.Children.Add(titleRow);
 
-        info.Children.Add(BoundText("UpdatesSummary", "muted"));
+        info.Children.Add(BoundText("UpdatesText", "muted"));
         // Passes a null margin because this bar sits inside the info stack, whose spacing already
         // separates it.
-        info.Children.Add(BusyBar("IsCheckingUpdates", null));
+        info.Children.Add(BusyBar("UpdatesBusy", null));
         grid.Children.Add(info);
 
         var actions = new StackPanel
@@ -178,16 +214,16 @@ public partial class PerformanceView : UserControl
         Grid.SetColumn(actions, 2);
 
         var check = LocalizedButton("linux.updates.check", "secondary", "CheckUpdatesCommand");
-        check.Bind(InputElement.IsEnabledProperty, new Binding("!IsCheckingUpdates"));
+        check.Bind(InputElement.IsEnabledProperty, new Binding("!UpdatesBusy"));
         actions.Children.Add(check);
 
         // The label comes from InstallUpdatesLabel instead of a localization key. The button has
         // only a visibility binding and no enabled binding.
         var install = new Button();
         install.Classes.Add("primary");
-        install.Bind(ContentControl.ContentProperty, new Binding("InstallUpdatesLabel"));
-        install.Bind(Button.CommandProperty, new Binding("InstallUpdatesCommand"));
-        install.Bind(Visual.IsVisibleProperty, new Binding("CanInstallUpdates"));
+        install.Bind(ContentControl.ContentProperty, new Binding("UpdaterName"));
+        install.Bind(Button.CommandProperty, new Binding("OpenUpdaterCommand"));
+        install.Bind(Visual.IsVisibleProperty, new Binding("CanOpenUpdater"));
         actions.Children.Add(install);
         grid.Children.Add(actions);
 
@@ -211,15 +247,15 @@ public partial class PerformanceView : UserControl
         titles.Children.Add(LocalizedText("linux.syscleanup.sub", "muted"));
         grid.Children.Add(titles);
 
-        var measure = LocalizedButton("linux.syscleanup.measure", "secondary", "MeasureSystemCleanupCommand");
+        var measure = LocalizedButton("linux.syscleanup.measure", "secondary", "MeasureSystemCommand");
         Grid.SetColumn(measure, 2);
-        measure.Bind(InputElement.IsEnabledProperty, new Binding("!IsMeasuringSystemCleanup"));
+        measure.Bind(InputElement.IsEnabledProperty, new Binding("!SystemCleanupBusy"));
         measure.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(measure);
 
         body.Children.Add(CardHead(grid));
-        body.Children.Add(BusyBar("IsMeasuringSystemCleanup", new Thickness(20, 8, 20, 0)));
-        body.Children.Add(RowList<SystemCleanupRow>("SystemCleanupRows", BuildSystemCleanupRowItem));
+        body.Children.Add(BusyBar("SystemCleanupBusy", new Thickness(20, 8, 20, 0)));
+        body.Children.Add(RowList<SystemCleanupRow>("SystemCleanup", BuildSystemCleanupRowItem));
         body.Children.Add(CardFoot("SystemCleanupMessage"));
 
         var card = Card(body, tight: true);
@@ -237,7 +273,7 @@ public partial class PerformanceView : UserControl
         var titles = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(titles, 1);
         titles.Children.Add(LocalizedText("mac.startup_items", "h2"));
-        titles.Children.Add(BoundText("StartupSummary", "muted"));
+        titles.Children.Add(BoundText("StartupMessage", "muted"));
         grid.Children.Add(titles);
 
         var openLoginItems = LocalizedButton("mac.open_login_items", "secondary", "OpenLoginItemsCommand");
@@ -248,8 +284,8 @@ public partial class PerformanceView : UserControl
         grid.Children.Add(openLoginItems);
 
         body.Children.Add(CardHead(grid));
-        body.Children.Add(EmptyHint("StartupItems.Count", "mac.no_launch_agents_or_background_services"));
-        body.Children.Add(RowList<StartupRow>("StartupItems", BuildStartupRowItem));
+        body.Children.Add(EmptyHint("Startup.Count", "mac.no_launch_agents_or_background_services"));
+        body.Children.Add(RowList<StartupRow>("Startup", BuildStartupRowItem));
 
         return Card(body, tight: true);
     }
@@ -273,13 +309,108 @@ public partial class PerformanceView : UserControl
         grid.Children.Add(measure);
 
         body.Children.Add(CardHead(grid));
-        body.Children.Add(EmptyHint("FolderUsage.Count", "mac.click_measure_folders_to_see_what"));
+        body.Children.Add(EmptyHint("Usage.Count", "mac.click_measure_folders_to_see_what"));
 
-        var folders = RowList<UsageRow>("FolderUsage", BuildUsageRowItem);
+        var folders = RowList<UsageRow>("Usage", BuildUsageRowItem);
         folders.Margin = new Thickness(0, 4, 0, 8);
         body.Children.Add(folders);
 
         return Card(body, tight: true);
+    }
+
+    /// <summary>A junk category: its switch, title, description, warning and measured size.</summary>
+    private static Control BuildJunkRowItem()
+    {
+        var row = new Border();
+        row.Classes.Add("row");
+
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+        row.Child = grid;
+
+        var toggle = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        toggle.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        grid.Children.Add(toggle);
+
+        var details = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(details, 1);
+        details.Children.Add(BoundText("Title", "body"));
+        details.Children.Add(BoundText("Description", "muted"));
+        var warning = BoundText("Warning", "muted");
+        warning.Bind(TextBlock.ForegroundProperty, warning.GetResourceObservable("AmberText"));
+        warning.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        details.Children.Add(warning);
+        grid.Children.Add(details);
+
+        var size = BoundText("SizeText", "body");
+        Grid.SetColumn(size, 2);
+        size.Bind(TextBlock.ForegroundProperty, size.GetResourceObservable("TextSecondary"));
+        size.VerticalAlignment = VerticalAlignment.Center;
+        size.Margin = new Thickness(16, 0, 0, 0);
+        grid.Children.Add(size);
+
+        return row;
+    }
+
+    private static Control BuildSystemCleanupRowItem() => BuildCleanupItemRow();
+
+    /// <summary>An autostart entry or service: name, program, scope, state and its switch.</summary>
+    private static Control BuildStartupRowItem()
+    {
+        var row = new Border();
+        row.Classes.Add("row");
+
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
+        row.Child = grid;
+
+        var details = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+        details.Children.Add(BoundText("Label", "body"));
+        details.Children.Add(BoundText("Program", "muted"));
+        details.Children.Add(BoundText("ScopeText", "caption"));
+        grid.Children.Add(details);
+
+        var state = BoundText("StateText", "muted");
+        Grid.SetColumn(state, 1);
+        state.VerticalAlignment = VerticalAlignment.Center;
+        state.Margin = new Thickness(16, 0, 12, 0);
+        grid.Children.Add(state);
+
+        var toggle = new Button { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(toggle, 2);
+        toggle.Classes.Add("secondary");
+        toggle.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
+        toggle.Bind(Visual.IsVisibleProperty, new Binding("CanToggle"));
+        toggle.Bind(Button.CommandProperty, new Binding("DataContext.ToggleStartupCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
+        toggle.Bind(Button.CommandParameterProperty, new Binding());
+        grid.Children.Add(toggle);
+
+        return row;
+    }
+
+    /// <summary>A home folder: name, a bar relative to the largest folder, and its size.</summary>
+    private static Control BuildUsageRowItem()
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("160,*,Auto"), Margin = new Thickness(20, 6, 20, 6) };
+
+        var name = BoundText("Name", "body");
+        name.VerticalAlignment = VerticalAlignment.Center;
+        grid.Children.Add(name);
+
+        var bar = new ProgressBar { Maximum = 1, MinHeight = 6, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(bar, 1);
+        bar.Bind(ProgressBar.ValueProperty, new Binding("Fraction"));
+        grid.Children.Add(bar);
+
+        var size = BoundText("SizeText", "muted");
+        Grid.SetColumn(size, 2);
+        size.VerticalAlignment = VerticalAlignment.Center;
+        size.Margin = new Thickness(16, 0, 0, 0);
+        grid.Children.Add(size);
+
+        return grid;
     }
 
     private static Border Card(Control child, bool tight)

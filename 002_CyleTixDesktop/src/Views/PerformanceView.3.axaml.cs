@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
+using Avalonia.Input;
 using CyleTix.Desktop.Localization;
 using CyleTix.Desktop.ViewModels;
 
@@ -11,8 +11,6 @@ namespace CyleTix.Desktop.Views;
 
 public partial class PerformanceView : UserControl
 {
-    public PerformanceView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// The data argument is ignored; each row gets fresh controls that read everything through
     /// bindings to its item.
@@ -59,8 +57,8 @@ public partial class PerformanceView : UserControl
         action.Classes.Add("secondary");
         action.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
         action.Bind(InputElement.IsEnabledProperty, new Binding("CanClean"));
-        // IsConfirming swaps the two buttons; sharing one Panel cell, only one shows at a time.
-        action.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirming"));
+        // Confirming swaps the two buttons; sharing one Panel cell, only one shows at a time.
+        action.Bind(Visual.IsVisibleProperty, new Binding("!Confirming"));
         action.VerticalAlignment = VerticalAlignment.Center;
         action.Bind(Button.CommandProperty, CreateCleanCommandBinding());
         // An empty Binding passes the row's item itself as the command parameter.
@@ -75,7 +73,7 @@ public partial class PerformanceView : UserControl
             confirm.Bind(ContentControl.ContentProperty, confirmBinding);
         else
             confirm.Content = confirmContent;
-        confirm.Bind(Visual.IsVisibleProperty, new Binding("IsConfirming"));
+        confirm.Bind(Visual.IsVisibleProperty, new Binding("Confirming"));
         confirm.VerticalAlignment = VerticalAlignment.Center;
         confirm.Bind(Button.CommandProperty, CreateCleanCommandBinding());
         confirm.Bind(Button.CommandParameterProperty, new Binding());
@@ -86,10 +84,10 @@ public partial class PerformanceView : UserControl
 
     /// <summary>
     /// Resolves against the nearest UserControl ancestor's DataContext, because each row's own
-    /// DataContext is the item, not the view model that holds CleanItemCommand.
+    /// DataContext is the item, not the view model that holds CleanSystemCommand.
     /// </summary>
     private static Binding CreateCleanCommandBinding() =>
-        new Binding("DataContext.CleanItemCommand")
+        new Binding("DataContext.CleanSystemCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

@@ -9,8 +9,6 @@ public partial class PerformanceView : UserControl
 {
     private PerformanceViewModel? _vm;
 
-    public PerformanceView() => InitializeComponent();
-
     protected override void OnDataContextChanged(System.EventArgs e)
     {
         // Detach from the old view model first, or its changes would keep refreshing this view.
