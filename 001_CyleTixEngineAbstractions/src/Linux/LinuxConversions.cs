@@ -98,7 +98,10 @@ public static class LinuxMounts
                 // Mounts that aren't ready or report no size are left out. The catch below skips
                 // one failing mount instead of failing the whole list.
                 if (!info.IsReady || info.TotalSize <= 0) continue;
-                list.Add(new DiskSummary(DisplayName(m.MountPoint), m.MountPoint, info.TotalSize, info.AvailableFreeSpace));
+                // Total is what this user can fill (used + available), as df counts it: blocks
+                // reserved for root are neither used nor free, and can be a large share.
+                var usable = info.TotalSize - (info.TotalFreeSpace - info.AvailableFreeSpace);
+                list.Add(new DiskSummary(DisplayName(m.MountPoint), m.MountPoint, usable, info.AvailableFreeSpace));
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { }
         }

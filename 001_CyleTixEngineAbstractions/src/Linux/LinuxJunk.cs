@@ -32,11 +32,14 @@ public static class LinuxJunk
         string thumbnails = Path.Combine(dotCache, "thumbnails");
         // Computed once and used both as this row's paths and as exclusions from the caches row,
         // so a path added to the list leaves the caches row in the same call.
-        IReadOnlyList<string> browsers = BrowserCaches(home);
-        // Built from home, not dotCache. Entries like ~/.ollama/models and ~/.npm/_cacache sit
-        // outside ~/.cache, so excluding them from the caches row has an effect only for the
-        // ~/.cache ones.
-        IReadOnlyList<string> ai = AiCaches(home);
+        // The ~/.cache entries move with dotCache, so with XDG_CACHE_HOME=/x they are /x/mozilla
+        // and so on, and stay out of the caches row that is cleaned by default.
+        string homeCache = Path.Combine(home, ".cache") + "/";
+        string InCache(string p) => p.StartsWith(homeCache, StringComparison.Ordinal) ? Path.Combine(dotCache, p[homeCache.Length..]) : p;
+        IReadOnlyList<string> browsers = BrowserCaches(home).Select(InCache).ToList();
+        // Entries like ~/.ollama/models and ~/.npm/_cacache sit outside ~/.cache, so excluding
+        // them from the caches row has an effect only for the cache ones.
+        IReadOnlyList<string> ai = AiCaches(home).Select(InCache).ToList();
 
         // /tmp is a genuinely shared directory: other accounts live there
         // while CyleTix runs, so only the user's own files are touched.

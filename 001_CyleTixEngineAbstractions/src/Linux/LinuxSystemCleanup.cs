@@ -180,8 +180,8 @@ public static class LinuxSystemCleanup
             else
             {
                 items.Add(new SystemCleanupItem("docker", "Docker",
-                    "Docker is installed, but this user cannot talk to the Docker daemon " +
-                    "(not in the docker group).",
+                    "Docker is installed, but the Docker daemon cannot be reached" +
+                    (r is null ? "." : ": " + LinuxCommand.FirstLine(r.StdErr)),
                     null, "Not accessible", false, "Prune", false));
             }
         }

@@ -145,6 +145,12 @@ public static class PackageUpdates
                     return new PackageUpdateReport("apt", counts.Total, counts.Security,
                         "From the local package lists (refreshed by your system's updater).");
             }
+            // With no package lists downloaded apt knows no versions, and "0 upgradable" would
+            // read as up to date.
+            string lists = "/var/lib/apt/lists";
+            if (!Directory.Exists(lists) || !Directory.EnumerateFiles(lists, "*_Packages*").Any())
+                return new PackageUpdateReport("apt", null, null,
+                    "The package lists have not been downloaded yet; refresh them with your software updater (apt update).");
             CommandResult? r = LinuxCommand.Run("apt", new[] { "list", "--upgradable" }, timeoutMs: 60000);
             // A non-zero exit still counts when stdout has text, because the listing is parsed
             // anyway. A null result or a timeout is reported as no answer, never as zero updates.
