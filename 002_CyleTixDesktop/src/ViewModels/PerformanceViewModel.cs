@@ -185,11 +185,12 @@ public sealed partial class PerformanceViewModel : ViewModelBase
     {
         if (row == null) return;
         var (ok, message) = _startup.SetEnabled(row.Item, !row.Item.Enabled);
-        StartupMessage = message;
         S.Log.Write("Performance", (ok ? "" : "Failed: ") + message);
         // The list is re-read even when SetEnabled fails, so each row shows the manager's actual
-        // state rather than the requested one.
+        // state rather than the requested one. Re-reading sets the summary, so the result of the
+        // switch is shown after it.
         LoadStartup();
+        StartupMessage = message;
     }
 
     [RelayCommand]
