@@ -21,10 +21,11 @@ public sealed class HostsFileBlocker
     public const string BeginMarker = "# >>> CyleTix Web Protection (managed — do not edit) >>>";
     public const string EndMarker   = "# <<< CyleTix Web Protection <<<";
 
-    /// <summary>The hosts file path. <c>/etc/hosts</c> on Linux and macOS.</summary>
+    /// <summary>The hosts file path. <c>/etc/hosts</c> on Linux and macOS, unless CYLETIX_HOSTS_FILE names another.</summary>
     public string HostsPath { get; }
 
-    public HostsFileBlocker(string hostsPath = "/etc/hosts") => HostsPath = hostsPath;
+    public HostsFileBlocker(string? hostsPath = null) =>
+        HostsPath = hostsPath ?? Environment.GetEnvironmentVariable("CYLETIX_HOSTS_FILE") ?? "/etc/hosts";
 
     // -- pure text operations ------------------------------------------------
 
@@ -234,6 +235,16 @@ public sealed class HostsFileBlocker
     {
         if (!OperatingSystem.IsLinux())
             return (false, "pkexec is only used on Linux.");
+
+        // A hosts file this account may write (root, or a file of the run's own) needs no prompt.
+        try
+        {
+            ApplyDirect(domains);
+            return (true, domains.Count == 0
+                ? $"Web protection rules removed from {HostsPath}."
+                : $"Web protection is blocking {domains.Count} address(es) through {HostsPath}.");
+        }
+        catch (UnauthorizedAccessException) { }
 
         string existing = File.Exists(HostsPath) ? await File.ReadAllTextAsync(HostsPath, ct)
                                                       .ConfigureAwait(false) : "";

@@ -21,7 +21,7 @@ public sealed class RansomwareOptions
     public static List<string> DefaultFolders()
     {
         var home = AppPaths.Home;
-        return new[] { "Documents", "Desktop", "Pictures", "Movies", "Music" }.Select(n => Path.Combine(home, n)).ToList();
+        return new[] { "Documents", "Desktop", "Pictures", "Movies", "Videos", "Music" }.Select(n => Path.Combine(home, n)).ToList();
     }
 }
 

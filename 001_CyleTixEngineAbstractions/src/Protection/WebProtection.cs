@@ -117,10 +117,11 @@ public sealed class WebRules
             if (WebCategories.Seed.TryGetValue(c, out var seed)) foreach (var d in seed) set.Add(d);
             if (PackDomains.TryGetValue(c, out var pk)) foreach (var d in pk) set.Add(d);
         }
-        set.RemoveWhere(d => SelfAndParents(d).Any(Allowed.Contains));
         // Mirror each apex entry as www. too.
         foreach (var d in set.ToList())
             if (!d.StartsWith("www.", StringComparison.Ordinal) && d.Count(ch => ch == '.') == 1) set.Add("www." + d);
+        // After the mirroring, so an allowed www. address is not added back.
+        set.RemoveWhere(d => SelfAndParents(d).Any(Allowed.Contains));
         return set.ToList();
     }
 
