@@ -186,6 +186,18 @@ public sealed partial class ProtectionViewModel : ViewModelBase
             RecentDetections.Add(new DetectionRow(d.TimeUtc is { } t ? ActivityLog.FormatIst(t) : "", d.Path, d.Threat, d.Action,
                 d.Action.Contains("quarantin", StringComparison.OrdinalIgnoreCase) ? Good : Bad));
         }
+        // Then what the protection host in this session caught (real time, USB and scheduled
+        // scans), newest first, from the same history the activity log reads.
+        foreach (var e in S.History.Read(500).Where(e => e.Kind is ProtectionEventKind.Detected or ProtectionEventKind.Quarantined
+                     or ProtectionEventKind.QuarantineFailed or ProtectionEventKind.RansomwareSuspected).Take(8))
+            RecentDetections.Add(new DetectionRow(ActivityLog.FormatIst(e.TimeUtc), e.Path ?? "", e.Detection ?? e.Source,
+                e.Kind switch
+                {
+                    ProtectionEventKind.Quarantined => "Quarantined",
+                    ProtectionEventKind.QuarantineFailed => "Not quarantined",
+                    ProtectionEventKind.RansomwareSuspected => "Ransomware alert",
+                    _ => "Detected",
+                }, e.Kind == ProtectionEventKind.Quarantined ? Good : Bad));
 
         Set("realtime", svcOn ? "Active" : realtimeOn ? "Active (user)" : RealtimeEnabled ? "Starting…" : "Off", svcOn ? Good : realtimeOn ? Warn : RealtimeEnabled ? Warn : Bad,
             svcOn ? $"Shield service, {shield!.ModeText} · {shield.Scanned:N0} files scanned · {shield.Detections:N0} detection(s)"
@@ -305,7 +317,7 @@ public sealed partial class ProtectionViewModel : ViewModelBase
                 {
                     FindingSeverity.High => Bad,
                     FindingSeverity.Medium => Warn,
-                    FindingSeverity.Informational => Brush.Parse("#2F6FB2"),
+                    FindingSeverity.Info => Brush.Parse("#2F6FB2"),
                     _ => Brush.Parse("#5B6B82"),
                 }));
             // Counts Medium and any severity ordered above it, such as High. Informational items
@@ -387,6 +399,8 @@ public sealed partial class ProtectionViewModel : ViewModelBase
         // running, it adds that this setting affects only the session, not the system service.
         Message = RealtimeEnabled ? "Saved." : "Saved. Real-time protection is OFF — your " + (OperatingSystem.IsLinux() ? "computer" : "Mac") + " is only protected by manual and scheduled scans."
             + (OperatingSystem.IsLinux() && _main.ShieldOn ? " (This only affects CyleTix in your session; stop the shield service above to turn off system-wide scanning.)" : "");
+        // The host has just applied the settings; its new status is read before the page shows it.
+        _main.PollStatus();
         Refresh();
         // Listeners are notified after this view has refreshed with the saved values.
         S.NotifyChanged();

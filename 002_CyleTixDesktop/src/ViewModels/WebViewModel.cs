@@ -150,7 +150,12 @@ public sealed partial class WebViewModel : ViewModelBase
     [RelayCommand]
     private void Check()
     {
-        if (string.IsNullOrWhiteSpace(CheckInput)) { CheckResult = ""; return; }
+        if (string.IsNullOrWhiteSpace(CheckInput))
+        {
+            CheckResult = "Paste a web address or the text of a message, then press Check.";
+            CheckBrush = Brushes.Gray;
+            return;
+        }
         var v = Rules().Check(CheckInput);
         // These compare against the exact reason texts from WebRules. Any other reason that is not
         // blocked reads as "not blocked".

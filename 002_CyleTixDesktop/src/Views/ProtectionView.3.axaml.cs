@@ -11,14 +11,9 @@ namespace CyleTix.Desktop.Views;
 
 public partial class ProtectionView : UserControl
 {
-    public ProtectionView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
-    /// Bindings resolve against the inherited DataContext, so each item must expose StatusBrush,
-    /// Time, Title, Detail and Status.
+    /// Bindings resolve against the inherited DataContext, a DetectionRow: Brush, When, Threat,
+    /// Path and Action.
     /// </summary>
     private static Control BuildEventRow()
     {
@@ -37,7 +32,7 @@ public partial class ProtectionView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 10, 0)
         };
-        dot.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+        dot.Bind(Shape.FillProperty, new Binding("Brush"));
         // With no Grid.SetColumn call the dot sits in column 0.
         row.Children.Add(dot);
 
@@ -47,7 +42,7 @@ public partial class ProtectionView : UserControl
         };
         Grid.SetColumn(time, 1);
         time.Classes.Add("muted");
-        time.Bind(TextBlock.TextProperty, new Binding("Time"));
+        time.Bind(TextBlock.TextProperty, new Binding("When"));
         row.Children.Add(time);
 
         var texts = new StackPanel
@@ -59,7 +54,7 @@ public partial class ProtectionView : UserControl
         var title = new TextBlock();
         title.Classes.Add("body");
         title.Classes.Add("strong");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Threat"));
         texts.Children.Add(title);
 
         // Trimming needs NoWrap plus the star column's width limit; in an Auto column the text
@@ -71,7 +66,7 @@ public partial class ProtectionView : UserControl
         };
         detail.Classes.Add("muted");
         detail.Classes.Add("mono");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Path"));
         texts.Children.Add(detail);
 
         row.Children.Add(texts);
@@ -86,7 +81,7 @@ public partial class ProtectionView : UserControl
         badge.Classes.Add("soft");
 
         var status = new TextBlock();
-        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        status.Bind(TextBlock.TextProperty, new Binding("Action"));
         badge.Child = status;
 
         row.Children.Add(badge);

@@ -11,12 +11,9 @@ namespace CyleTix.Desktop.Views;
 
 public partial class ProtectionView : UserControl
 {
-    public ProtectionView() => InitializeComponent();
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Bindings name no source, so they resolve against the DataContext the row inherits, which is
-    /// the bound item.
+    /// the bound item, a ModuleRow.
     /// </summary>
     private static Control BuildRow()
     {
@@ -45,11 +42,11 @@ public partial class ProtectionView : UserControl
         };
         pill.Classes.Add("pill");
         pill.Classes.Add("solid");
-        pill.Bind(Border.BackgroundProperty, new Binding("StatusBrush"));
+        pill.Bind(Border.BackgroundProperty, new Binding("StateBrush"));
         grid.Children.Add(pill);
 
         var pillText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center };
-        pillText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        pillText.Bind(TextBlock.TextProperty, new Binding("State"));
         pill.Child = pillText;
 
         var details = new StackPanel { Spacing = 2 };

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using CyleTix.Desktop.ViewModels;
 
 namespace CyleTix.Desktop.Views
 {
@@ -8,6 +10,9 @@ namespace CyleTix.Desktop.Views
         {
             // Loads the AXAML layout; named controls stay unset until this runs.
             InitializeComponent();
+            // The protection layers and the recent detections are drawn by the row builders.
+            ModuleList.ItemTemplate = new FuncDataTemplate<ModuleRow>((_, _) => BuildRow());
+            DetectionList.ItemTemplate = new FuncDataTemplate<DetectionRow>((_, _) => BuildEventRow());
         }
     }
 }

@@ -132,7 +132,7 @@ public partial class WebView : UserControl
             Grid.SetColumn(button, 2);
             button.Classes.Add("secondary");
             Localize(button, ContentControl.ContentProperty, "mac.open_firewall_settings");
-            button.Bind(Button.CommandProperty, new Binding("OpenFirewallSettingsCommand"));
+            button.Bind(Button.CommandProperty, new Binding("OpenFirewallCommand"));
             return button;
         }
 
@@ -223,7 +223,7 @@ public partial class WebView : UserControl
         AutomationProperties.SetName(webToggle, "Web protection");
         // The "!" path negates IsLocked, so the switch is disabled while the setting is locked.
         // ShowOnDisabled below lets the locked tooltip still appear in that state.
-        webToggle.Bind(InputElement.IsEnabledProperty, new Binding("!IsLocked"));
+        webToggle.Bind(InputElement.IsEnabledProperty, new Binding("!WebLocked"));
         Localize(webToggle, ToolTip.TipProperty, "linux.locked");
         ToolTip.SetShowOnDisabled(webToggle, true);
 
@@ -252,7 +252,7 @@ public partial class WebView : UserControl
         };
         banner.Classes.Add("banner");
         banner.Classes.Add("amber");
-        banner.Bind(Visual.IsVisibleProperty, new Binding("HasPendingChanges"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("HasUnapplied"));
 
         var progress = new ProgressBar { IsIndeterminate = true };
         progress.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
@@ -271,7 +271,7 @@ public partial class WebView : UserControl
                     // Column order is chip (0), title and status (1), switch (2), matching the
                     // columns set on those children.
                     ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
-                    Children = { webChip, TitleAndStatus("prot.mod.web", "StatusText"), webToggle }
+                    Children = { webChip, TitleAndStatus("prot.mod.web", "EnforcementText"), webToggle }
                 },
                 linuxNote,
                 banner,
@@ -322,7 +322,7 @@ public partial class WebView : UserControl
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 4, 10, 0)
         };
-        resultDot.Bind(Shape.FillProperty, new Binding("CheckResultBrush"));
+        resultDot.Bind(Shape.FillProperty, new Binding("CheckBrush"));
 
         var resultText = BoundText("body", "CheckResult");
         Grid.SetColumn(resultText, 1);
@@ -366,9 +366,9 @@ public partial class WebView : UserControl
             Children =
             {
                 AddressListCard(0, "mac.always_block", "mac.websites_you_never_want_opened_on",
-                    "BlockList", "SelectedBlock", "NewBlock", "AddBlockCommand", "RemoveBlockCommand"),
+                    "Blocked", "SelectedBlocked", "NewBlocked", "AddBlockedCommand", "RemoveBlockedCommand"),
                 AddressListCard(2, "mac.always_allow", "mac.websites_that_are_never_blocked_even",
-                    "AllowList", "SelectedAllow", "NewAllow", "AddAllowCommand", "RemoveAllowCommand")
+                    "Allowed", "SelectedAllowed", "NewAllowed", "AddAllowedCommand", "RemoveAllowedCommand")
             }
         };
 
@@ -376,7 +376,7 @@ public partial class WebView : UserControl
         var linuxFirewallButton = OpenFirewallButton();
         // On Linux the button shows only when CanOpenFirewallSettings is true. The button in
         // firewallCard has no such binding.
-        linuxFirewallButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpenFirewallSettings"));
+        linuxFirewallButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpenFirewall"));
 
         var linuxSection = new StackPanel
         {
@@ -391,9 +391,9 @@ public partial class WebView : UserControl
                     Children =
                     {
                         Chip("IconShield"),
-                        TitleAndStatus("linux.firewall", "FirewallStatus"),
+                        TitleAndStatus("linux.firewall", "FirewallText"),
                         linuxFirewallButton,
-                        Pill(3, "FirewallBrush", "FirewallBadge", new Thickness(12, 0, 0, 0))
+                        Pill(3, "FirewallBrush", "FirewallState", new Thickness(12, 0, 0, 0))
                     }
                 }),
                 Card(new Grid
@@ -402,8 +402,8 @@ public partial class WebView : UserControl
                     Children =
                     {
                         Chip("IconLock"),
-                        TitleAndStatus("linux.mac_modules", "MacModulesStatus"),
-                        Pill(2, "MacModulesBrush", "MacModulesBadge", new Thickness(16, 0, 0, 0))
+                        TitleAndStatus("linux.mac_modules", "MacModulesText"),
+                        Pill(2, "MacModulesBrush", "MacModulesState", new Thickness(16, 0, 0, 0))
                     }
                 }),
                 Card(new Grid
@@ -412,8 +412,8 @@ public partial class WebView : UserControl
                     Children =
                     {
                         Chip("IconKey"),
-                        TitleAndStatus("linux.secureboot", "SecureBootStatus"),
-                        Pill(2, "SecureBootBrush", "SecureBootBadge", new Thickness(16, 0, 0, 0))
+                        TitleAndStatus("linux.secureboot", "SecureBootText"),
+                        Pill(2, "SecureBootBrush", "SecureBootState", new Thickness(16, 0, 0, 0))
                     }
                 })
             }
@@ -426,12 +426,12 @@ public partial class WebView : UserControl
             Children =
             {
                 Chip("IconShield"),
-                TitleAndStatus("mac.macos_firewall", "FirewallStatus"),
+                TitleAndStatus("mac.macos_firewall", "FirewallText"),
                 OpenFirewallButton()
             }
         });
         // Shown when Os.NotLinux. The Linux section above uses Os.IsLinux, and both cards read
-        // FirewallStatus.
+        // FirewallText.
         firewallCard.IsVisible = Os.NotLinux;
 
         var page = new StackPanel
@@ -447,5 +447,19 @@ public partial class WebView : UserControl
 
         // Replaces whatever the view held as content before.
         view.Content = scroller;
+    }
+
+    /// <summary>
+    /// One row of the category list: the category's check box (BuildFilterCheckBox), bound to the
+    /// CategoryRow the row inherits as DataContext.
+    /// </summary>
+    private static Control BuildCategoryRow(IServiceProvider services)
+    {
+        var row = new Border
+        {
+            Padding = new Thickness(0, 3),
+            Child = BuildFilterCheckBox()
+        };
+        return row;
     }
 }

@@ -10,8 +10,13 @@ namespace CyleTix.Desktop.Views
     {
         public WebView()
         {
-            // Builds the layout from the XAML file; named controls stay null until then.
+            // Builds the layout in code (BuildContent); the page has no XAML file.
             InitializeComponent();
         }
+
+        /// <summary>
+        /// The localized texts need no services, so an empty container is passed.
+        /// </summary>
+        private void InitializeComponent() => BuildContent(new System.ComponentModel.Design.ServiceContainer(), this);
     }
 }
