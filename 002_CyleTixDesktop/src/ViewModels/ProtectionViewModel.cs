@@ -85,6 +85,13 @@ public sealed partial class ProtectionViewModel : ViewModelBase
         _main = main;
         // Modules is filled once, here. Refresh only updates existing rows and never adds any.
         Build();
+        // While the page is shown it follows each status poll, so a file caught by real-time
+        // protection appears in the history without leaving the page.
+        _main.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainWindowViewModel.ProtectionStatus) && ReferenceEquals(_main.CurrentPage, this))
+                Refresh();
+        };
     }
 
     private AppServices S => _main.Services;
@@ -218,13 +225,14 @@ public sealed partial class ProtectionViewModel : ViewModelBase
             ThreatCloud ? (S.Cloud.LastReachable == false ? Warn : Good) : Bad,
             ThreatCloud ? "Only fingerprints are sent. " + (S.Cloud.LastReachable == false ? "The cloud could not be reached; local scanning continues." : "") : "");
         var web = S.Settings.WebProtectionEnabled;
-        var webDomains = new HostsFileBlocker().ActiveDomains().Count;
+        var hosts = new HostsFileBlocker();
+        var webDomains = hosts.ActiveDomains().Count;
         // "On" needs both the setting and at least one domain active in /etc/hosts. Enabled with
         // zero domains shows "Not applied".
         Set("web", web && webDomains > 0 ? "On" : web ? "Not applied" : "Off", web && webDomains > 0 ? Good : web ? Warn : Bad,
             web
                 ? webDomains > 0
-                    ? $"Blocking {webDomains} address(es) through /etc/hosts."
+                    ? $"Blocking {webDomains} address(es) through {hosts.HostsPath}."
                     : "Rules saved; click Apply on the Web & Firewall screen."
                 : "");
 

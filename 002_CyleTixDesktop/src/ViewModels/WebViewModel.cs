@@ -271,7 +271,7 @@ public sealed partial class WebViewModel : ViewModelBase
         var activeCount = _hosts.ActiveDomains().Count;
         WebLocked = _main.IsLocked("webProtectionEnabled", "webProtection", "blockedDomains", "blockedCategories");
         EnforcementText = activeCount > 0
-            ? $"Enforced through /etc/hosts: {activeCount} address(es) blocked for apps that use the system's name lookup."
+            ? $"Enforced through {_hosts.HostsPath}: {activeCount} address(es) blocked for apps that use the system's name lookup."
             : Enabled
                 ? "Rules saved but not applied yet — click Apply (your system will ask for an administrator password once)."
                 : "Web protection is off.";

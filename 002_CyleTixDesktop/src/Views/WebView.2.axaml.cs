@@ -325,6 +325,8 @@ public partial class WebView : UserControl
         resultDot.Bind(Shape.FillProperty, new Binding("CheckBrush"));
 
         var resultText = BoundText("body", "CheckResult");
+        // The verdict and its reasons wrap inside the card rather than running past its edge.
+        resultText.TextWrapping = TextWrapping.Wrap;
         Grid.SetColumn(resultText, 1);
 
         var result = new Border
