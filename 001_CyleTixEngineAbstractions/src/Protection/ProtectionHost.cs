@@ -463,6 +463,23 @@ public sealed class ProtectionHost : IDisposable
         }
     }
 
+    /// <summary>When the host in this data folder last ran the scheduled scan, from its state
+    /// file; null when it never has.</summary>
+    public static DateTimeOffset? ReadLastScheduledRun(string dataDir)
+    {
+        try
+        {
+            var path = Path.Combine(dataDir, "host-state.json");
+            return File.Exists(path)
+                ? JsonSerializer.Deserialize<HostState>(File.ReadAllBytes(path), Json)?.LastScheduledRunUtc
+                : null;
+        }
+        catch (Exception ex) when (ex is IOException or JsonException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// Runs the user's daily/weekly scan once when due (a point missed while the Mac was
     /// asleep or powered off runs right after startup). Detections follow the

@@ -214,7 +214,7 @@ public static class ScanScopes
             Path.Combine(home, "Downloads"),
             Path.Combine(home, "Desktop"),
             Path.Combine(home, "Documents"),
-            Path.GetTempPath(),
+            Path.TrimEndingDirectorySeparator(Path.GetTempPath()),
         };
         // LaunchAgents holds per-user items that launchd starts at login, which makes it a common
         // persistence location.

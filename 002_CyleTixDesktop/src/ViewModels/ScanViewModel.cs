@@ -76,7 +76,9 @@ public sealed partial class ScanViewModel : ViewModelBase
         var volumes = new VolumeMonitor().Current();
         UsbText = volumes.Count == 0 ? "No external disk connected"
             : string.Join(", ", volumes.Select(v => v.Name));
-        return Task.CompletedTask;
+        // The engine's report arrives after start-up, and the host may have run the schedule since.
+        OnPropertyChanged(nameof(EngineNote));
+        return Schedule.OnShownAsync();
     }
 
     [RelayCommand]

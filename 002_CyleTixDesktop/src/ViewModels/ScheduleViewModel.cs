@@ -1,6 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CyleTix.Desktop.Services;
+using CyleTix.Engine.Abstractions;
+using CyleTix.Engine.Abstractions.Protection;
 using CyleTix.Engine.Abstractions.Settings;
 
 namespace CyleTix.Desktop.ViewModels;
@@ -58,7 +60,9 @@ public sealed partial class ScheduleViewModel : ViewModelBase
         DayIndex = (int)s.Day;
         Hour = s.Hour;
         Minute = s.Minute;
-        LastRunText = s.LastRunUtc is { } last ? ActivityLog.FormatIst(last) : "Never";
+        // The protection host records its runs in its own state file, not in the settings.
+        var lastRun = ProtectionHost.ReadLastScheduledRun(AppPaths.DataDir) ?? s.LastRunUtc;
+        LastRunText = lastRun is { } last ? ActivityLog.FormatIst(last) : "Never";
         UpdateNext();
     }
 
