@@ -1,0 +1,41 @@
+using Avalonia.Headless.XUnit;
+using CyleTix.Desktop.ViewModels;
+
+namespace CyleTix.Tests.Screens;
+
+[Collection("env")]
+public class LogsScreenTests
+{
+    [AvaloniaFact]
+    public async Task Log_ListsTheScan_FiltersSearchesAndExports()
+    {
+        using var env = new ScreenEnv();
+        using var main = new MainWindowViewModel();
+        await main.CustomScanAsync(env.InfectedFolder());
+        main.Scan.QuarantineAllCommand.Execute(null);
+
+        await main.Navigate("logs");
+        var logs = main.Logs;
+        Assert.Contains(logs.Rows, r => r.Source == "Scan" && r.Message.StartsWith("Scan complete."));
+        Assert.Contains(logs.Rows, r => r.Source == "Quarantine");
+
+        logs.FilterIndex = Array.IndexOf(logs.Filters, "Detections");
+        var detection = Assert.Single(logs.Rows);
+        Assert.Equal("Detected", detection.Kind);
+        Assert.Contains("bad.txt", detection.Message);
+
+        logs.FilterIndex = 0;
+        logs.Search = "BAD.TXT";
+        Assert.Equal(2, logs.Rows.Count);   // the detection and the quarantine
+        Assert.All(logs.Rows, r => Assert.Contains("bad.txt", r.Message));
+        logs.Search = "no such words anywhere";
+        Assert.Empty(logs.Rows);
+
+        logs.Search = "";
+        var export = env.Dir.File("log.txt");
+        logs.SaveFile = _ => Task.FromResult<string?>(export);
+        await logs.ExportCommand.ExecuteAsync(null);
+        Assert.Equal(logs.Rows.Count, File.ReadAllLines(export).Length);
+        Assert.Equal("Saved " + logs.Rows.Count + " entries to log.txt", logs.Message);
+    }
+}
