@@ -21,8 +21,10 @@ public sealed class ActivityLog
         catch (TimeZoneNotFoundException) { return TimeZoneInfo.CreateCustomTimeZone("IST", TimeSpan.FromHours(5.5), "IST", "IST"); }
     }
 
+    /// <summary>Invariant culture, so the activity log reads its own lines back (LogsViewModel)
+    /// whatever the system's locale.</summary>
     public static string FormatIst(DateTimeOffset t) =>
-        TimeZoneInfo.ConvertTime(t, Ist).ToString("dd MMM yyyy, h:mm tt") + " IST";
+        TimeZoneInfo.ConvertTime(t, Ist).ToString("dd MMM yyyy, h:mm tt", System.Globalization.CultureInfo.InvariantCulture) + " IST";
 
     public void Write(string area, string message)
     {

@@ -1,3 +1,5 @@
+using System.Globalization;
+using CyleTix.Desktop.Services;
 using CyleTix.Desktop.ViewModels;
 using CyleTix.Engine.Abstractions.Protection;
 using CyleTix.Engine.Abstractions.Settings;
@@ -64,5 +66,18 @@ public class ScreenRulesTests
         var (time, message) = Assert.Single(rows);
         Assert.Equal(new DateTimeOffset(2026, 7, 1, 8, 12, 31, TimeSpan.FromHours(2)), time);
         Assert.Equal("Quarantined /tmp/x", message);
+    }
+
+    [Fact]
+    public void ActivityLogTimes_ReadTheSameInAnyLocale()
+    {
+        var old = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("hi-IN");
+            Assert.Equal("14 Dec 2026, 1:30 PM IST",
+                ActivityLog.FormatIst(new DateTimeOffset(2026, 12, 14, 8, 0, 0, TimeSpan.Zero)));
+        }
+        finally { CultureInfo.CurrentCulture = old; }
     }
 }
