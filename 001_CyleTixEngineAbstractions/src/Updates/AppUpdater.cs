@@ -187,7 +187,7 @@ public sealed class AppUpdater
 
         if (rel is null)
             return new AppUpdateCheck(AppUpdateState.NoBuildForThisMac,
-                "No update is published for this Mac yet.", null);
+                "No update is published for this computer yet.", null);
 
         // Equal or older versions report UpToDate, so the feed cannot offer a downgrade. The
         // release is still returned for display.
@@ -211,7 +211,7 @@ public sealed class AppUpdater
         // The file name comes from feed values: version 5.10.0 for arm64 gives
         // CyleTix-5.10.0-arm64.dmg. FileMode.Create overwrites an earlier file of that name.
         Directory.CreateDirectory(folder);
-        var path = Path.Combine(folder, "CyleTix-" + rel.Version + "-" + rel.Arch + ".dmg");
+        var path = Path.Combine(folder, "CyleTix-" + rel.Version + "-" + rel.Arch + (OperatingSystem.IsMacOS() ? ".dmg" : ".tar.gz"));
 
         try
         {

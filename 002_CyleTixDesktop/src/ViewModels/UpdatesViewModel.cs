@@ -212,7 +212,7 @@ public sealed partial class UpdatesViewModel : ViewModelBase
                 if (ok)
                     try { S.EngineInfo = await S.Engine.GetInfoAsync(); } catch (InvalidOperationException) { }
             }
-            else if (S.EngineIsTest)
+            else
             {
                 Status = "Downloading signed definitions…";
                 var progress = new Progress<(string Item, double Fraction)>(p =>
@@ -223,13 +223,14 @@ public sealed partial class UpdatesViewModel : ViewModelBase
                 var result = await S.Updates.ApplyAsync(progress);
                 Show(result);
                 S.Log.Write("Update", result.State + ": " + result.Message);
-            }
-            else
-            {
-                Status = "The scan engine is updating its signed definitions…";
-                var result = await S.Engine.UpdateDefinitionsAsync();
-                Status = result.Message;
-                S.Log.Write("Update", "Engine update: " + result.Message);
+                // pavscan keeps its own copy of the definitions, so it installs the same signed feed too.
+                if (!S.EngineIsTest && result.State is UpdateState.Applied or UpdateState.UpToDate)
+                {
+                    var engineResult = await S.Engine.UpdateDefinitionsAsync();
+                    S.Log.Write("Update", "Engine update: " + engineResult.Message);
+                    if (!engineResult.Success) Status = "The scan engine's update failed: " + engineResult.Message;
+                    try { S.EngineInfo = await S.Engine.GetInfoAsync(); } catch (InvalidOperationException) { }
+                }
             }
         }
         finally { IsBusy = false; ShowInstalled(); S.NotifyChanged(); }

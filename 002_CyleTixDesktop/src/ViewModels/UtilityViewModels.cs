@@ -172,8 +172,8 @@ public sealed partial class AboutViewModel : ViewModelBase
         ? (CyleTix.Engine.Abstractions.Linux.OsRelease.Read()?.Display ?? "Linux") + " · kernel " +
           CyleTix.Engine.Abstractions.Linux.OsRelease.Kernel()
         : RuntimeInformation.OSDescription;
-    public string SupportEmail => "support@vendor.example";
-    public string Website => "vendor.example";
+    public string SupportEmail => AppInfo.SupportEmail;
+    public string Website => AppInfo.Website;
     public string Copyright => "© 2026 CyleTix Private Limited. All rights reserved.";
 
     // Edition (Linux only).
