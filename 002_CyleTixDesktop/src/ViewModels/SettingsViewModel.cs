@@ -84,7 +84,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
         s.Exclusions = Exclusions.ToList(); s.CustomFolders = CustomFolders.ToList();
         // The change is detected before the stored value is overwritten. Assigning first would
         // make agentChanged always false and skip the autostart update.
-        var agentChanged = s.StartAtLogin != StartAtLogin; s.StartAtLogin = StartAtLogin;
+        // On Linux the toggle shows the autostart entry, so the change is measured against the entry.
+        var agentChanged = (OperatingSystem.IsLinux() ? AppAutostart.IsEnabled() : s.StartAtLogin) != StartAtLogin; s.StartAtLogin = StartAtLogin;
         s.KeepRunningInMenuBar = KeepInMenuBar;
         s.DoNotDisturb = DoNotDisturb; s.PlaySoundOnDetection = Sound;
         s.SendCrashReports = CrashReports;

@@ -9,7 +9,7 @@ namespace CyleTix.Tests.Library;
 public class DefinitionUpdateTests
 {
     /// <summary>Serves the feed's files by name.</summary>
-    sealed class FeedHandler(Dictionary<string, byte[]> files) : HttpMessageHandler
+    internal sealed class FeedHandler(Dictionary<string, byte[]> files) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
             Task.FromResult(files.TryGetValue(Path.GetFileName(request.RequestUri!.AbsolutePath), out var body)
@@ -17,10 +17,10 @@ public class DefinitionUpdateTests
                 : new HttpResponseMessage(HttpStatusCode.NotFound));
     }
 
-    static byte[] Sign(ECDsa key, byte[] data) =>
+    internal static byte[] Sign(ECDsa key, byte[] data) =>
         key.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
 
-    static Dictionary<string, byte[]> Feed(long sequence, ECDsa manifestKey, ECDsa pavKey)
+    internal static Dictionary<string, byte[]> Feed(long sequence, ECDsa manifestKey, ECDsa pavKey)
     {
         var files = new Dictionary<string, byte[]>();
         foreach (var name in DefinitionUpdateService.RequiredPav)
