@@ -717,7 +717,7 @@ public sealed class ProtectionHost : IDisposable
         StopRealtime();
         _ransomware?.Dispose();
         _volumes?.Dispose();
-        try { if (File.Exists(StatusPath)) File.Delete(StatusPath); } catch (IOException) { }
+        try { if (_lock != null && File.Exists(StatusPath)) File.Delete(StatusPath); } catch (IOException) { }
         _lock?.Dispose();
         _lock = null;
         _log("Protection", $"Protection host stopped ({_hostName})");

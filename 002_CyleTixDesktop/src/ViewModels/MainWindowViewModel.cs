@@ -116,7 +116,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// <summary>Starts protection inside the app, unless another process already holds it.</summary>
     public void StartProtection()
     {
-        if (Services.Host is not null) return;
+        if (Services.Host is not null || ProtectionHost.IsLockHeld(AppPaths.DataDir)) return;
         var host = Services.CreateHost("app");
         if (!host.TryAcquire())
         {

@@ -102,6 +102,20 @@ public sealed class RealtimeProtectionTests : IDisposable
     }
 
     [Fact]
+    public void SecondHostStaysOutAndLeavesTheHoldersStatus()
+    {
+        var data = Directory.CreateDirectory(Path.Combine(_dir, "data")).FullName;
+        using var holder = Host(Settings(realtime: true));
+        holder.Start();
+
+        using (var second = Host(Settings(realtime: true)))
+            Assert.False(second.TryAcquire());
+
+        Assert.True(ProtectionHost.IsLockHeld(data));
+        Assert.NotNull(ProtectionHost.ReadStatus(data));
+    }
+
+    [Fact]
     public async Task MonitorWithoutAutoQuarantineOnlyReports()
     {
         var events = new List<ProtectionEvent>();
