@@ -45,7 +45,9 @@ public sealed class TestStubEngine : IScanEngine
                 {
                     ct.ThrowIfCancellationRequested();
                     FileScanResult r;
-                    try { r = Judge(file, await File.ReadAllBytesAsync(file, ct).ConfigureAwait(false)); }
+                    // Pipes, sockets and devices report a size of 0, and opening a pipe blocks until a
+                    // writer comes; an empty file holds nothing to find either, so neither is opened.
+                    try { r = new FileInfo(file).Length == 0 ? Judge(file, []) : Judge(file, await File.ReadAllBytesAsync(file, ct).ConfigureAwait(false)); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                     { r = new FileScanResult(file, "", ScanVerdict.Error, null, Version, null, ex.Message); }
                     results.Add(r);

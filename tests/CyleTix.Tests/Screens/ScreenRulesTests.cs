@@ -1,6 +1,7 @@
 using System.Globalization;
 using CyleTix.Desktop.Services;
 using CyleTix.Desktop.ViewModels;
+using CyleTix.Engine.Abstractions.Engine;
 using CyleTix.Engine.Abstractions.Protection;
 using CyleTix.Engine.Abstractions.Settings;
 using CyleTix.Tests.Library;
@@ -79,5 +80,19 @@ public class ScreenRulesTests
                 ActivityLog.FormatIst(new DateTimeOffset(2026, 12, 14, 8, 0, 0, TimeSpan.Zero)));
         }
         finally { CultureInfo.CurrentCulture = old; }
+    }
+
+    [Fact]
+    public async Task TestEngine_ScansAFolderWithAPipe_WithoutOpeningIt()
+    {
+        using var dir = new TempDir();
+        File.WriteAllBytes(dir.File("bad.txt"), TestMarker.Bytes);
+        System.Diagnostics.Process.Start("mkfifo", dir.File("pipe"))!.WaitForExit();
+        var scan = Task.Run(() => new TestStubEngine().ScanAsync([dir.Path]));
+        var finished = await Task.WhenAny(scan, Task.Delay(10000)) == scan;
+        if (!finished) File.WriteAllText(dir.File("pipe"), "");   // lets a stuck reader go
+        Assert.True(finished);
+        var summary = await scan;
+        Assert.Equal((2, 1), (summary.FilesScanned, summary.Threats));
     }
 }
