@@ -77,7 +77,8 @@ public sealed partial class ScheduleViewModel : ViewModelBase
 
     private void UpdateNext()
         => NextRunText = Build().NextRun(DateTime.Now) is { } next
-            ? "Next scan: " + ActivityLog.FormatIst(next)
+            // In local time, the time the hour and minute above are chosen in.
+            ? "Next scan: " + next.ToString("dd MMM yyyy, h:mm tt", System.Globalization.CultureInfo.InvariantCulture)
             : "Scheduled scanning is off.";
 
     [RelayCommand]
