@@ -10,6 +10,8 @@ public class LogsScreenTests
     public async Task Log_ListsTheScan_FiltersSearchesAndExports()
     {
         using var env = new ScreenEnv();
+        File.WriteAllText(env.Dir.File("no-shield-events.jsonl"),
+            "{\"timeUtc\":\"2026-12-14T08:00:00Z\",\"path\":\"/home/u/x.bin\",\"threat\":\"EICAR-Test-File\",\"action\":\"quarantined\"}\n");
         using var main = new MainWindowViewModel();
         await main.CustomScanAsync(env.InfectedFolder());
         main.Scan.QuarantineAllCommand.Execute(null);
@@ -20,9 +22,13 @@ public class LogsScreenTests
         Assert.Contains(logs.Rows, r => r.Source == "Quarantine");
 
         logs.FilterIndex = Array.IndexOf(logs.Filters, "Detections");
-        var detection = Assert.Single(logs.Rows);
-        Assert.Equal("Detected", detection.Kind);
-        Assert.Contains("bad.txt", detection.Message);
+        Assert.Equal(2, logs.Rows.Count);
+        Assert.Contains(logs.Rows, r => r.Kind == "Detected" && r.Message == "Scan found bad.txt (CyleTix-Test-Marker)");
+
+        logs.FilterIndex = Array.IndexOf(logs.Filters, "Shield service");
+        var shield = Assert.Single(logs.Rows);
+        Assert.Equal(("Shield", "Quarantined"), (shield.Source, shield.Kind));
+        Assert.Equal("EICAR-Test-File in /home/u/x.bin — quarantined", shield.Message);
 
         logs.FilterIndex = 0;
         logs.Search = "BAD.TXT";
