@@ -6,17 +6,9 @@ using Xunit;
 
 namespace CyleTix.Tests.Protection;
 
-/// <summary>
-/// The host watches /tmp as well (a Linux default folder), where other tests write their test
-/// files, and a test here sets an environment variable: these run alone.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class ProcessWide
-{
-    public const string Name = "Process-wide";
-}
-
-[Collection(ProcessWide.Name)]
+/// <summary>The host watches /tmp as well (a Linux default folder), where other tests write their test
+/// files: these run with the other process-wide tests, one at a time.</summary>
+[Collection("env")]
 public sealed class RealtimeProtectionTests : IDisposable
 {
     private sealed class Notes : INotifier

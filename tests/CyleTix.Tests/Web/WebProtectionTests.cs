@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CyleTix.Tests.Web;
 
-[Collection(CyleTix.Tests.Protection.ProcessWide.Name)]
+[Collection("env")]
 public sealed class WebProtectionTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cyletix-web-").FullName;
