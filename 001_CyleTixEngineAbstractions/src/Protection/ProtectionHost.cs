@@ -445,6 +445,9 @@ public sealed class ProtectionHost : IDisposable
         if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
         try
         {
+            // A shield that stopped or started since the last apply takes real-time back or over.
+            if ((_settings.RealtimeEnabled && RealtimeDelegated?.Invoke() == true) != IsRealtimeDelegated)
+                ApplySettings(_settings);
             // Status is written first so the UI sees a fresh heartbeat even when a later step
             // throws.
             WriteStatus();
@@ -720,7 +723,8 @@ public sealed class ProtectionHost : IDisposable
         try { if (_lock != null && File.Exists(StatusPath)) File.Delete(StatusPath); } catch (IOException) { }
         _lock?.Dispose();
         _lock = null;
-        _log("Protection", $"Protection host stopped ({_hostName})");
+        // Only a host that started logs its stop.
+        if (_started != default) _log("Protection", $"Protection host stopped ({_hostName})");
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using CyleTix.Engine.Abstractions.Diagnostics;
 using CyleTix.Engine.Abstractions.Protection;
+using CyleTix.Engine.Abstractions.Settings;
 
 namespace CyleTix.Desktop.Services;
 
@@ -61,8 +62,8 @@ public static class AgentRunner
                 try { stop.Token.WaitHandle.WaitOne(host is null ? TimeSpan.FromSeconds(15) : TimeSpan.FromSeconds(30)); }
                 catch (ObjectDisposedException) { break; }
                 // The send is started without being awaited, so an upload does not change the
-                // loop's timing.
-                if (host is not null && services.Settings.SendCrashReports)
+                // loop's timing. The switch is read as saved, so a change in the app applies here.
+                if (host is not null && AppSettings.Load().SendCrashReports)
                     _ = services.Crashes.SendPendingAsync(services.Http,
                         CrashReporter.FindSentryDsn()!, cancellation: default);
             }

@@ -58,7 +58,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     public MainWindowViewModel()
     {
-        NavigateCommand = new AsyncRelayCommand<string>(key => Navigate(key ?? ""));
+        // Concurrent, so the sidebar answers while a page still loads.
+        NavigateCommand = new AsyncRelayCommand<string>(key => Navigate(key ?? ""), AsyncRelayCommandOptions.AllowConcurrentExecutions);
         // Status first: the pages read the edition, the policy locks and the shield as they are built.
         PollStatus();
 
@@ -88,11 +89,13 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         if (Services.Settings.RealtimeEnabled) StartProtection();
         _ = LoadEngineInfoAsync();
-        // Real-time switched on later (or a background agent that went away) is taken up on the next tick.
+        // Real-time switched on later (or a background agent that went away) is taken up on the next
+        // tick, and so is the daily app update check.
         _timer = new DispatcherTimer(TimeSpan.FromSeconds(5), DispatcherPriority.Background, (_, _) =>
         {
             if (Services.Host is null && Services.Settings.RealtimeEnabled) StartProtection();
             PollStatus();
+            _ = Updates.CheckAppIfDue();
         });
         _ = Navigate("dashboard");
     }
@@ -153,6 +156,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             : ProtectionStatus is { RealtimeOn: true } p
                 ? L.F("main.status.watching", "Watching {0} location(s)", p.WatchedFolders.Count)
                 : L.T("main.status.off", "Turn on real-time protection in Protection.");
+        MenuBarStatus = StatusLine + " · " + StatusDetail;
     }
 
     /// <summary>True when the organisation's policy sets any of these settings.</summary>

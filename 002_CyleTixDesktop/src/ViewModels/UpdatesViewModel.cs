@@ -118,6 +118,11 @@ public sealed partial class UpdatesViewModel : ViewModelBase
         finally { AppBusy = false; }
     }
 
+    /// <summary>The daily check: runs CheckApp when the switch is on and the last check is a day
+    /// old or missing.</summary>
+    public Task CheckAppIfDue() => S.Settings.AutoCheckAppUpdates
+        && !(DateTimeOffset.UtcNow - S.Settings.LastAppUpdateCheckUtc < TimeSpan.FromDays(1)) ? CheckApp() : Task.CompletedTask;
+
     [RelayCommand]
     public async Task InstallApp()
     {

@@ -14,6 +14,15 @@ public partial class MainWindow : Window
         // Runs on Opened so ActualTransparencyLevel holds the level the platform granted; it is
         // read only once, so later changes are not reapplied.
         Opened += (_, _) => ApplyVibrancy();
+        // With "Keep running in the background" on, the user's close only hides the window: protection
+        // and a running scan go on. Quitting (from the tray) closes it for real.
+        Closing += (_, e) =>
+        {
+            if (e.CloseReason != WindowCloseReason.WindowClosing
+                || (DataContext as MainWindowViewModel)?.Services.Settings.KeepRunningInMenuBar != true) return;
+            e.Cancel = true;
+            Hide();
+        };
         // Protection held inside the app stops with the window.
         Closed += (_, _) => (DataContext as MainWindowViewModel)?.Dispose();
     }

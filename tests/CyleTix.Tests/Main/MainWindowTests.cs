@@ -31,6 +31,55 @@ public class MainWindowTests
         window.Close();
     }
 
+    sealed class SlowPage : ViewModelBase
+    {
+        public readonly TaskCompletionSource Loaded = new();
+        public override Task OnShownAsync() => Loaded.Task;
+    }
+
+    [AvaloniaFact]
+    public async Task Sidebar_OpensAnotherScreen_WhileAPageStillLoads()
+    {
+        using var env = new ScreenEnv();
+        using var main = new MainWindowViewModel();
+        var slow = new SlowPage();
+        main.NavItems.Add(new NavItem("slow", "Slow", "M0,0L1,1", slow));
+
+        var loading = main.NavigateCommand.ExecuteAsync("slow");
+        Assert.Same(slow, main.CurrentPage);
+        Assert.True(main.NavigateCommand.CanExecute("updates"));
+        await main.NavigateCommand.ExecuteAsync("updates");
+        Assert.Same(main.Updates, main.CurrentPage);
+        Assert.False(loading.IsCompleted);
+
+        slow.Loaded.SetResult();
+        await loading;
+        Assert.Same(main.Updates, main.CurrentPage);
+    }
+
+    [AvaloniaFact]
+    public void ClosingTheWindow_FollowsKeepRunningInTheBackground()
+    {
+        using var env = new ScreenEnv(s => s.RealtimeEnabled = true);
+        using var main = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = main };
+        window.Show();
+        var host = main.Services.Host;
+        Assert.NotNull(host);
+
+        Assert.True(main.Services.Settings.KeepRunningInMenuBar);
+        window.Close();
+        Assert.False(window.IsVisible);
+        Assert.Same(host, main.Services.Host);
+        Assert.True(host.IsHosting);
+
+        main.Services.Settings.KeepRunningInMenuBar = false;
+        window.Show();
+        window.Close();
+        Assert.Null(main.Services.Host);
+        Assert.False(host.IsHosting);
+    }
+
     [AvaloniaFact]
     public void PollStatus_ReadsTheHostAndTheShield_IsLockedFollowsThePolicy()
     {

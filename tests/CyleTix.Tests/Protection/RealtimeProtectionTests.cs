@@ -105,6 +105,29 @@ public sealed class RealtimeProtectionTests : IDisposable
 
         Assert.True(ProtectionHost.IsLockHeld(data));
         Assert.NotNull(ProtectionHost.ReadStatus(data));
+        lock (_log) Assert.DoesNotContain(_log, l => l.Contains("Protection host stopped"));   // the second never started
+    }
+
+    [Fact]
+    public async Task RealtimeIsTakenBackOnTheTickWhenTheShieldStops()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "data"));
+        var shieldOn = true;
+        using var host = Host(Settings(realtime: true));
+        host.RealtimeDelegated = () => shieldOn;
+        host.Start();
+        Assert.True(host.IsRealtimeDelegated);
+        Assert.False(host.Status().RealtimeOn);
+
+        shieldOn = false;
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (DateTime.UtcNow < deadline && !host.Status().RealtimeOn) await Task.Delay(100);
+        Assert.False(host.IsRealtimeDelegated);
+
+        var dropped = Path.Combine(_watched, "after-shield.bin");
+        await File.WriteAllBytesAsync(dropped, TestMarker.Bytes);
+        while (DateTime.UtcNow < deadline && _vault.List().Count == 0) await Task.Delay(100);
+        Assert.Equal(dropped, Assert.Single(_vault.List()).OriginalPath);
     }
 
     [Fact]

@@ -66,4 +66,23 @@ public class UpdatesJobTests
         Assert.Equal("CyleTix 99.0.0 is available.", updates.AppStatus);
         Assert.Contains("• Faster scans.", updates.AppNotes);
     }
+
+    [AvaloniaFact]
+    public async Task DailyAppUpdateCheck_RunsWhenADayOld_NotWhenRecent()
+    {
+        using var run = new AppRun();
+        var updates = run.Main.Updates;
+        run.PublishApp("99.0.0");
+        run.Main.Services.Settings.LastAppUpdateCheckUtc = DateTimeOffset.UtcNow.AddDays(-2);
+
+        await updates.CheckAppIfDue();
+        Assert.Equal("CyleTix 99.0.0 is available.", updates.AppStatus);
+        var checkedAt = AppSettings.Load().LastAppUpdateCheckUtc;
+        Assert.True(DateTimeOffset.UtcNow - checkedAt < TimeSpan.FromMinutes(1));
+
+        run.PublishApp("99.1.0");
+        await updates.CheckAppIfDue();
+        Assert.Equal("CyleTix 99.0.0 is available.", updates.AppStatus);
+        Assert.Equal(checkedAt, AppSettings.Load().LastAppUpdateCheckUtc);
+    }
 }
