@@ -84,7 +84,8 @@ sealed class AppRun : IDisposable
             ("CYLETIX_OFFLINE", "1"), ("CYLETIX_NOTIFY", "log"),
         })
             _undo.Add(new EnvVar(name, value));
-        new AppSettings { RealtimeEnabled = realtime }.Save();
+        // A recent app update check, so the window's daily check stays out of the tests' own checks.
+        new AppSettings { RealtimeEnabled = realtime, LastAppUpdateCheckUtc = DateTimeOffset.UtcNow }.Save();
         Main = new MainWindowViewModel();
     }
 
