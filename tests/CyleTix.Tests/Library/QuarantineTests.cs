@@ -3,6 +3,8 @@ using CyleTix.Engine.Abstractions.Quarantine;
 
 namespace CyleTix.Tests.Library;
 
+/// <summary>Writes test-marker files under /tmp, which the real-time tests watch: runs with them, one at a time.</summary>
+[Collection("env")]
 public class QuarantineTests
 {
     [Fact]

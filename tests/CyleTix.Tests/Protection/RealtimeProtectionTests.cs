@@ -126,8 +126,8 @@ public sealed class RealtimeProtectionTests : IDisposable
 
         var dropped = Path.Combine(_watched, "after-shield.bin");
         await File.WriteAllBytesAsync(dropped, TestMarker.Bytes);
-        while (DateTime.UtcNow < deadline && _vault.List().Count == 0) await Task.Delay(100);
-        Assert.Equal(dropped, Assert.Single(_vault.List()).OriginalPath);
+        while (DateTime.UtcNow < deadline && !_vault.List().Any(i => i.OriginalPath == dropped)) await Task.Delay(100);
+        Assert.Contains(_vault.List(), i => i.OriginalPath == dropped);
     }
 
     [Fact]

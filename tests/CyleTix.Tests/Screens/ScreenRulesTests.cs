@@ -8,6 +8,8 @@ using CyleTix.Tests.Library;
 
 namespace CyleTix.Tests.Screens;
 
+/// <summary>Writes test-marker files under /tmp, which the real-time tests watch: runs with them, one at a time.</summary>
+[Collection("env")]
 public class ScreenRulesTests
 {
     static readonly DateTime Wednesday10 = new(2026, 12, 16, 10, 0, 0, DateTimeKind.Local);
