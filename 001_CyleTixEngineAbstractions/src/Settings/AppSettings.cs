@@ -113,7 +113,7 @@ public sealed class AppSettings
     public List<string> AllowedDomains { get; set; } = new();
     public List<string> BlockedCategories { get; set; } = new();
 
-    /// <summary>Check for a new CyleTix build on startup.</summary>
+    /// <summary>Check for a new CyleTix build once a day while the app runs.</summary>
     public bool AutoCheckAppUpdates { get; set; } = true;
     public DateTimeOffset? LastUpdateCheckUtc { get; set; }
 

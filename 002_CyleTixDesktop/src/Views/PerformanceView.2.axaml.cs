@@ -106,7 +106,7 @@ public partial class PerformanceView : UserControl
         info.Children.Add(BoundText("DiskText", "muted"));
 
         var note = BoundText("VolumesText", "muted");
-        // The note is collapsed when DiskNote is null or empty, so an empty line adds no spacing.
+        // The note is collapsed when VolumesText is null or empty, so an empty line adds no spacing.
         note.Bind(Visual.IsVisibleProperty, new Binding("VolumesText") { Converter = StringConverters.IsNotNullOrEmpty });
         info.Children.Add(note);
         grid.Children.Add(info);
