@@ -41,7 +41,7 @@ public static class PavFile
  private static PavHeader ParseHeader(byte[] json){using JsonDocument d=JsonDocument.Parse(json);JsonElement r=d.RootElement;string[] names={"magic","format","version","createdUtc","expiresUtc","category","recordCount","sha256","signature"};if(r.ValueKind!= JsonValueKind.Object)throw new InvalidDataException("Invalid PAV header");HashSet<string> seen=new(StringComparer.Ordinal);foreach(JsonProperty p in r.EnumerateObject())if(!seen.Add(p.Name)||!names.Contains(p.Name,StringComparer.Ordinal))throw new InvalidDataException("Invalid PAV header field");
   string S(string n)=>r.TryGetProperty(n,out JsonElement e)&&e.ValueKind==JsonValueKind.String?e.GetString()!:throw new InvalidDataException("Missing PAV field "+n);
   // recordCount must be a JSON number that fits in an int.
-  if(!r.TryGetProperty("recordCount",out JsonElement rc)||!rc.TryGetInt32(out int count))throw new InvalidDataException("Missing PAV field recordCount");
+  if(!r.TryGetProperty("recordCount",out JsonElement rc)||rc.ValueKind!=JsonValueKind.Number||!rc.TryGetInt32(out int count))throw new InvalidDataException("Missing PAV field recordCount");
   return new PavHeader(S("magic"),S("format"),S("version"),S("createdUtc"),S("expiresUtc"),S("category"),count,S("sha256"),S("signature"));
  }
  public static byte[] BuildForTest(ECDsa signer,string category,string version,byte[] payload,int recordCount,DateTimeOffset created)

@@ -94,7 +94,7 @@ public static class FirewallStatus
         string? active = ufwEnabled ? "ufw" : fwd == true ? "firewalld" : nftActive ? "nftables" : null;
         // gufw is preferred over firewall-config when both are present.
         string? tool = which("gufw") != null ? "gufw" : which("firewall-config") != null ? "firewall-config" : null;
-        return new FirewallReport(active, ufwInstalled, ufwConfEnabled, fwdInstalled, fwd, nftInstalled, nftActive, iptInstalled, tool);
+        return new FirewallReport(active, ufwInstalled, ufwConfEnabled is null ? null : ufwEnabled, fwdInstalled, fwd, nftInstalled, nftActive, iptInstalled, tool);
     }
 }
 

@@ -85,6 +85,7 @@ public static class PackageUpdates
         if (exitCode != 100) return null;
 
         int count = 0;
+        bool wrappedName = false;
         foreach (string raw in stdout.Replace("\r", "").Split('\n'))
         {
             string line = raw.Trim();
@@ -96,15 +97,15 @@ public static class PackageUpdates
                 break;
             if (line.StartsWith("Last metadata", StringComparison.Ordinal)) continue;
 
-            // A row is "name.arch  version  repo": exactly three columns, arch always
-            // has a '.', the version never does. This also stops a continuation line
-            // ("glibc.x86_64", wrapped when the name is long) from being counted
-            // alongside its version row.
+            // A row is "name.arch  version  repo": three columns, arch always has a '.'.
+            // When the name is long, dnf wraps the row: "name.arch" alone on one line and
+            // "version  repo" on the next; that pair counts once.
             var cols = line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             // Example: "bash.x86_64  5.2.26-3.fc40  updates" has three columns with a dot in the
             // first, so it counts once.
-            if (cols.Length >= 3 && cols[0].Contains('.'))
+            if ((cols.Length >= 3 && cols[0].Contains('.')) || (wrappedName && cols.Length == 2))
                 count++;
+            wrappedName = cols.Length == 1 && cols[0].Contains('.');
         }
         return count;
     }

@@ -28,9 +28,10 @@ public static class PersistenceRules
     /// <summary>
     /// A program started from a hidden (dot) directory. The directory name is captured
     /// as <c>d</c>; common tool directories are allowed via <see cref="CommonHiddenDirs"/>.
+    /// The path before it is a lookbehind, so each hidden segment of one path is a match of its own.
     /// </summary>
     private static readonly Regex HiddenDir = new(
-        @"(^|[\s'""=:;(])(?:/[^\s'""]*?)?/\.(?<d>[^/\s'""]+)/",
+        @"(?<=(^|[\s'""=:;(])(?:/[^\s'""]*?)?)/\.(?<d>[^/\s'""]+)(?=/)",
         O);
 
     // A single command line that does something no legitimate persistence entry needs:

@@ -617,10 +617,13 @@ public sealed class ProtectionHost : IDisposable
             // from the start. For example, offset 4096 with a 300-byte file resets to 0.
             if (_state.EsEventsOffset > fs.Length) _state.EsEventsOffset = 0; // rotated/truncated
             if (_state.EsEventsOffset == fs.Length) return;
-            // The position is set before the StreamReader is created, because the reader buffers
-            // from wherever the stream stands.
+            // Only the whole lines present now are read from the stored offset; a line still being
+            // written, and lines appended meanwhile, stay for the next import.
             fs.Position = _state.EsEventsOffset;
-            using var reader = new StreamReader(fs);
+            var bytes = new byte[fs.Length - _state.EsEventsOffset];
+            fs.ReadExactly(bytes);
+            int whole = Array.LastIndexOf(bytes, (byte)'\n') + 1;
+            using var reader = new StreamReader(new MemoryStream(bytes, 0, whole));
             string? line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -653,7 +656,7 @@ public sealed class ProtectionHost : IDisposable
                 {
                 }
             }
-            _state.EsEventsOffset = fs.Length;
+            _state.EsEventsOffset += whole;
             SaveState();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -712,11 +715,12 @@ public sealed class ProtectionHost : IDisposable
 
     public void Dispose()
     {
-        // Timer and watcher go first so no new work starts against monitors being disposed. The
+        // Timer, watcher and pending reload go first so no new work starts against monitors being disposed. The
         // status file is deleted before the lock is released, so a newly starting host does not
         // find this host's status.
         _tick?.Dispose();
         _settingsWatcher?.Dispose();
+        _reloadDebounce?.Cancel();
         StopRealtime();
         _ransomware?.Dispose();
         _volumes?.Dispose();

@@ -54,9 +54,10 @@ public sealed partial class RansomwareGuard : IDisposable
             if (IsRunning) return;
             foreach (var folder in _opt.Folders.Where(Directory.Exists).Distinct())
             {
+                FileSystemWatcher? w = null;
                 try
                 {
-                    var w = new FileSystemWatcher(folder)
+                    w = new FileSystemWatcher(folder)
                     {
                         IncludeSubdirectories = true,
                         NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite,
@@ -69,7 +70,7 @@ public sealed partial class RansomwareGuard : IDisposable
                     w.EnableRaisingEvents = true;
                     _watchers.Add(w);
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { /* folder vanished or is denied — skip it */ }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { w?.Dispose(); /* folder vanished or is denied — skip it */ }
             }
             // This is set even when no folder could be watched.
             IsRunning = true;

@@ -130,6 +130,7 @@ public sealed class RealtimeMonitor : IDisposable
         lock (_gate)
         {
             if (IsRunning) return;
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             // Distinct removes exact duplicates only. AddWatchLocked also refuses a path that is
             // already watched.
@@ -173,9 +174,10 @@ public sealed class RealtimeMonitor : IDisposable
         // Folders that do not exist are skipped without an event. This is how absent default
         // folders drop out.
         if (!Directory.Exists(folder) || _watchers.Any(w => w.Path == folder)) return false;
+        FileSystemWatcher? w = null;
         try
         {
-            var w = new FileSystemWatcher(folder)
+            w = new FileSystemWatcher(folder)
             {
                 IncludeSubdirectories = true,
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size
@@ -198,6 +200,7 @@ public sealed class RealtimeMonitor : IDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or PlatformNotSupportedException)
         {
+            w?.Dispose();
             Raise(ProtectionEventKind.Error, folder, null, $"Cannot watch {folder}: {ex.Message}");
             return false;
         }

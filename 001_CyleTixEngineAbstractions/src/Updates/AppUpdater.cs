@@ -258,7 +258,7 @@ public sealed class AppUpdater
 
             return (true, "Downloaded and verified.", path);
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or InvalidDataException or TaskCanceledException)
+        catch (Exception e) when (e is HttpRequestException or IOException or InvalidDataException or OperationCanceledException)
         {
             // A failed cleanup is ignored so that the original error is the one reported.
             try { if (File.Exists(path)) File.Delete(path); } catch (IOException) { }
@@ -322,7 +322,11 @@ public sealed class AppUpdater
         // -noautoopen stops a window opening. The fixed mount point makes the path known.
         var (code, _, err) = Run("/usr/bin/hdiutil", "attach", "-nobrowse", "-readonly",
                                  "-noautoopen", "-mountpoint", mount, dmgPath);
-        if (code != 0) return (false, "Could not open the update: " + err.Trim());
+        if (code != 0)
+        {
+            try { Directory.Delete(mount); } catch (IOException) { }
+            return (false, "Could not open the update: " + err.Trim());
+        }
 
         try
         {

@@ -42,6 +42,11 @@ public sealed class PerformanceJobTests
     }
 
     [Fact]
+    public void Package_updates_dnf_row_wrapped_under_a_long_name_counts_once() =>
+        Assert.Equal(2, PackageUpdates.ParseDnfCheckUpdate(
+            "bash.x86_64  5.2.26-3.fc40  updates\nvery-long-package-name-devel.x86_64\n    1.2-3.fc40  updates\n", 100));
+
+    [Fact]
     public void Folder_sizes_of_the_home_largest_first()
     {
         using var home = new TempDir();

@@ -56,6 +56,8 @@ public sealed class SecurityCheckTests : IDisposable
     [InlineData("bash -i >& /dev/tcp/10.0.0.1/4444 0>&1", FindingSeverity.High)]
     [InlineData("nohup /dev/shm/miner --quiet", FindingSeverity.High)]
     [InlineData("/home/u/.hidden/agent", FindingSeverity.Medium)]
+    [InlineData("/home/u/.config/.hidden/agent", FindingSeverity.Medium)]
+    [InlineData("/home/u/../.hidden/agent", FindingSeverity.Medium)]
     public void CommandRules(string command, FindingSeverity worst)
     {
         var hits = PersistenceRules.CheckCommand(command);

@@ -44,4 +44,12 @@ public class LogsScreenTests
         Assert.Equal(logs.Rows.Count, File.ReadAllLines(export).Length);
         Assert.Equal("Saved " + logs.Rows.Count + " entries to log.txt", logs.Message);
     }
+
+    [Fact]
+    public void Log_ThatCannotBeWritten_NeverThrowsIntoItsCaller()
+    {
+        using var dir = new Library.TempDir();
+        Directory.CreateDirectory(dir.File("activity.log"));
+        new Desktop.Services.ActivityLog(dir.Path).Write("Protection", "still protecting");
+    }
 }

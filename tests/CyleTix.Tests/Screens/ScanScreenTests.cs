@@ -45,6 +45,21 @@ public class ScanScreenTests
     }
 
     [AvaloniaFact]
+    public async Task AThreatInAnExcludedFolderInsideTheScannedRoot_IsNeitherListedNorCounted()
+    {
+        using var env = new ScreenEnv();
+        using var main = new MainWindowViewModel();
+        main.Services.Settings.Exclusions.Add(env.InfectedFolder());
+
+        await main.CustomScanAsync(env.Dir.Path);
+
+        Assert.Empty(main.Scan.Threats);
+        Assert.Equal(0, main.Scan.ThreatsFound);
+        Assert.Equal("No threats found", main.Scan.ScanTitle);
+        Assert.True(AppSettings.Load().LastScanResolved);
+    }
+
+    [AvaloniaFact]
     public async Task AutoQuarantine_MovesWhatTheScanFinds()
     {
         using var env = new ScreenEnv(s => s.AutoQuarantine = true);
