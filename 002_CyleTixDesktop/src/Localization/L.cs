@@ -65,14 +65,15 @@ public static class L
     }
 
     /// <summary>
-    /// Loads lang/{code}.json, then lang/mac_{code}.json, then lang/linux_{code}.json,
-    /// later files overriding earlier ones.
+    /// Loads lang/{code}.json, then lang/mac_{code}.json on macOS or lang/linux_{code}.json on
+    /// Linux, later files overriding earlier ones.
     /// </summary>
     static Dictionary<string, string> Load(string code)
     {
         var merged = new Dictionary<string, string>(StringComparer.Ordinal);
-        // All three files are merged on every OS, and a missing one adds nothing.
-        foreach (var file in new[] { $"{code}.json", $"mac_{code}.json", $"linux_{code}.json" })
+        // Only this OS's override file is merged, and a missing one adds nothing.
+        foreach (var file in new[] { $"{code}.json", OperatingSystem.IsMacOS() ? $"mac_{code}.json" : null,
+                                     OperatingSystem.IsLinux() ? $"linux_{code}.json" : null }.OfType<string>())
             foreach (var kv in LoadFile(file))
                 merged[kv.Key] = kv.Value;
         return merged;

@@ -38,7 +38,7 @@ public sealed class ActivityLog
                 // Reapplied on every write because the append may have just created the file.
                 AppPaths.Restrict(_path);
             }
-            catch (IOException) { /* logging must never break protection */ }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* logging must never break protection */ }
         }
     }
 }

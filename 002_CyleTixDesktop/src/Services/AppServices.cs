@@ -51,12 +51,12 @@ public sealed class AppServices
     /// </summary>
     public void NotifyChanged() => StateChanged?.Invoke();
 
-    public void SaveSettings()
+    public bool SaveSettings()
     {
-        // If the save fails with an IO error, the in-memory settings remain but the file is not
-        // updated.
-        try { Settings.Save(); }
-        catch (IOException) { }
+        // If the save fails with an IO or access error, the in-memory settings remain, the file is
+        // not updated and false tells the caller.
+        try { Settings.Save(); return true; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 
     public static AppServices CreateDefault()

@@ -30,7 +30,7 @@ public sealed class SmokeRunner
     {
         _window = window;
         _vm = vm;
-        _out = outputDir;
+        _out = Path.GetFullPath(outputDir);
         Directory.CreateDirectory(outputDir);
     }
 

@@ -163,6 +163,8 @@ public sealed partial class ScanViewModel : ViewModelBase
             // Background-priority job lets every queued row land first. Without it, the
             // auto-quarantine below could run over a partial Threats list.
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Background);
+            // Threats under an excluded folder were dropped above, so only the listed rows count.
+            summary = summary with { Threats = Threats.Count };
 
             LastSummary = summary;
             // The final counts replace the live ones, since the last progress report may lag the

@@ -84,14 +84,15 @@ public sealed partial class ScheduleViewModel : ViewModelBase
     [RelayCommand]
     public void Save()
     {
-        // The schedule is assigned before the check. A rejected Custom schedule is neither written
-        // to disk nor applied to the host.
-        S.Settings.Schedule = Build();
-        if (S.Settings.Schedule.Kind == ScanKind.Custom && S.Settings.CustomFolders.Count == 0)
+        // The schedule is assigned after the check. A rejected Custom schedule is neither kept in
+        // the settings, written to disk nor applied to the host.
+        var schedule = Build();
+        if (schedule.Kind == ScanKind.Custom && S.Settings.CustomFolders.Count == 0)
         {
             Message = "Add at least one folder in Settings → Custom scan folders, or choose Quick/Full.";
             return;
         }
+        S.Settings.Schedule = schedule;
         S.SaveSettings();
         // Host may be absent. Settings are still saved and logged.
         S.Host?.ApplySettings(S.Settings);

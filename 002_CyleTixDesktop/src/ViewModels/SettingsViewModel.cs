@@ -98,13 +98,17 @@ public sealed partial class SettingsViewModel : ViewModelBase
         var langChanged = s.Language != newLang; s.Language = newLang;
         // The OS login item is touched only when the value changed. Linux is checked first; macOS
         // is used only when MacNative reports it is available.
-        if(agentChanged && OperatingSystem.IsLinux()) SetLinuxAutostart(StartAtLogin);
+        var autostartOk = true;
+        if(agentChanged && OperatingSystem.IsLinux()) autostartOk = SetLinuxAutostart(StartAtLogin);
         else if(agentChanged && MacNative.Available) MacNative.AgentSet(StartAtLogin);
-        S.SaveSettings();
+        // A failed autostart change keeps the entry's real state in the setting and its error in Message.
+        if(!autostartOk) s.StartAtLogin = StartAtLogin = AppAutostart.IsEnabled();
+        var saved = S.SaveSettings();
         // With no Host the settings are saved to disk but not applied.
         S.Host?.ApplySettings(s);
-        S.Log.Write("Settings", "Settings saved");
-        Message = langChanged ? L.T("mac.set.saved.restart", "Settings saved. Quit and reopen CyleTix to change the language.") : L.T("mac.set.saved", "Settings saved.");
+        S.Log.Write("Settings", saved ? "Settings saved" : "Settings could not be saved");
+        if(!saved) Message = "Settings could not be saved to disk.";
+        else if(autostartOk) Message = langChanged ? L.T("mac.set.saved.restart", "Settings saved. Quit and reopen CyleTix to change the language.") : L.T("mac.set.saved", "Settings saved.");
     }
 
     /// <summary>Desktop autostart and the shield service are separate things: autostart only starts the GUI when the
@@ -128,7 +132,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         ExclusionsLocked = _main.IsLocked("exclusions");
         StartAtLoginLocked = _main.IsLocked("startAtLogin");
     }
-    private void SetLinuxAutostart(bool on)
+    private bool SetLinuxAutostart(bool on)
     {
         try
         {
@@ -138,9 +142,11 @@ public sealed partial class SettingsViewModel : ViewModelBase
         catch(Exception ex) when(ex is IOException or UnauthorizedAccessException)
         {
             Message = "Could not change the autostart entry: " + ex.Message;
+            return false;
         }
         LoginItemText = on ? "Starts with your desktop session (~/.config/autostart/cyletix.desktop)."
                            : "Off — CyleTix starts only when you open it.";
+        return true;
     }
 
     [RelayCommand]

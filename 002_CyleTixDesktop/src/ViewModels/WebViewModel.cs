@@ -204,16 +204,17 @@ public sealed partial class WebViewModel : ViewModelBase
                     ? await HostsFileBlocker.InstallFilterRulesAsync(Rules().ExportJson())
                     : (true, "");
                 if (!fOk) { Message = fDetail; return; }
-                // A non-zero result falls through to the hosts-file path below.
+                // A non-zero result, or turning off while hosts-file blocks from an earlier
+                // fallback remain, falls through to the hosts-file path below.
                 var rc = MacNative.WebFilterSet(Enabled);
-                if (rc == 0)
+                if (rc == 0 && (Enabled || _hosts.ActiveDomains().Count == 0))
                 {
                     Message = Enabled ? "Network filter updated." : "Network filter turned off.";
                     return;
                 }
             }
-            // Reached when the filter needs approval, the native layer is unavailable, or
-            // switching the filter failed.
+            // Reached when the filter needs approval, the native layer is unavailable, switching
+            // the filter failed, or hosts-file blocks remain to be removed.
             var (ok2, detail2) = await _hosts.ApplyWithAdminPromptAsync(domains);
             Message = detail2;
             S.Log.Write("Web", (ok2 ? "Applied: " : "Not applied: ") + detail2);
