@@ -87,12 +87,12 @@ public sealed class ProtectionHost : IDisposable
         _dataDir = dataDir ?? AppPaths.DataDir;
         _hostName = hostName;
         _settings = loadSettings();
-        _state = LoadState();
+        _state = LoadState(StatePath);
     }
 
     /// <summary>
-    /// IsLockHeld and ReadStatus rebuild these file names themselves, so renaming either file means
-    /// changing both places.
+    /// IsLockHeld, ReadStatus and ReadLastScheduledRun rebuild these file names themselves, so
+    /// renaming a file means changing both places.
     /// </summary>
     public string LockPath => Path.Combine(_dataDir, "protection.lock");
     public string StatusPath => Path.Combine(_dataDir, "protection-status.json");
@@ -468,20 +468,8 @@ public sealed class ProtectionHost : IDisposable
 
     /// <summary>When the host in this data folder last ran the scheduled scan, from its state
     /// file; null when it never has.</summary>
-    public static DateTimeOffset? ReadLastScheduledRun(string dataDir)
-    {
-        try
-        {
-            var path = Path.Combine(dataDir, "host-state.json");
-            return File.Exists(path)
-                ? JsonSerializer.Deserialize<HostState>(File.ReadAllBytes(path), Json)?.LastScheduledRunUtc
-                : null;
-        }
-        catch (Exception ex) when (ex is IOException or JsonException)
-        {
-            return null;
-        }
-    }
+    public static DateTimeOffset? ReadLastScheduledRun(string dataDir) =>
+        LoadState(Path.Combine(dataDir, "host-state.json")).LastScheduledRunUtc;
 
     /// <summary>
     /// Runs the user's daily/weekly scan once when due (a point missed while the Mac was
@@ -693,15 +681,15 @@ public sealed class ProtectionHost : IDisposable
         }
     }
 
-    private HostState LoadState()
+    private static HostState LoadState(string path)
     {
         try
         {
             // A missing, unreadable or literal-null state file yields fresh state. The schedule
             // then falls back to the settings' last run, and a definition check becomes due
             // immediately.
-            return File.Exists(StatePath)
-                ? JsonSerializer.Deserialize<HostState>(File.ReadAllBytes(StatePath), Json) ?? new HostState()
+            return File.Exists(path)
+                ? JsonSerializer.Deserialize<HostState>(File.ReadAllBytes(path), Json) ?? new HostState()
                 : new HostState();
         }
         catch (Exception ex) when (ex is IOException or JsonException) { return new HostState(); }
@@ -715,9 +703,9 @@ public sealed class ProtectionHost : IDisposable
 
     public void Dispose()
     {
-        // Timer, watcher and pending reload go first so no new work starts against monitors being disposed. The
-        // status file is deleted before the lock is released, so a newly starting host does not
-        // find this host's status.
+        // Timer, watcher and pending reload go first so no new work starts against monitors being
+        // disposed. The status file is deleted before the lock is released, so a newly starting host
+        // does not find this host's status.
         _tick?.Dispose();
         _settingsWatcher?.Dispose();
         _reloadDebounce?.Cancel();
