@@ -5,7 +5,7 @@
 # settings that point the app at them (and CYLETIX_PAVSCAN at stubs/pavscan/pavscan), runs the
 # command given as arguments, and stops the stand-ins when it ends.
 # Usage: stubs/run-with-stubs.sh COMMAND [ARGS...]
-#   e.g. stubs/run-with-stubs.sh dotnet run --project 002_CyleTixDesktop
+#   e.g. stubs/run-with-stubs.sh dotnet run --project CyleTix.Desktop
 # STUBS_PORT: HTTP port (default 8470; HTTPS on STUBS_PORT+1).
 # STUBS_SHIELD_WATCH: the folder the shield stand-in watches (default $HOME/Downloads).
 # The run's stand-in files (logs, crash reports, shield status and events) go to a new folder
