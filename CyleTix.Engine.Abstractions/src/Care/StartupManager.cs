@@ -66,8 +66,7 @@ public sealed class StartupManager(
             if (dict == null) return null;
             string? S(string key)
             {
-                var node = Value(dict, key);
-                return node?.Value;
+                return Value(dict, key)?.Value;
             }
 
             // A missing Label falls back to the file name, e.g. "com.x.agent.plist" gives

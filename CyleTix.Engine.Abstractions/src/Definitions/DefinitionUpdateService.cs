@@ -123,12 +123,12 @@ public sealed class DefinitionUpdateService
         {
             // A 60-second cap is linked to the caller's token; ApplyAsync downloads without this
             // cap.
-            using var http = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            http.CancelAfter(TimeSpan.FromSeconds(60));
-            manifest = await _http.GetByteArrayAsync(_manifestUrl, http.Token).ConfigureAwait(false);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromSeconds(60));
+            manifest = await _http.GetByteArrayAsync(_manifestUrl, timeout.Token).ConfigureAwait(false);
             // The signature is resolved relative to the manifest URL, e.g.
             // ".../definitions/manifest.json" gives ".../definitions/manifest.sig".
-            sig = await _http.GetStringAsync(new Uri(_manifestUrl, "manifest.sig"), http.Token).ConfigureAwait(false);
+            sig = await _http.GetStringAsync(new Uri(_manifestUrl, "manifest.sig"), timeout.Token).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
@@ -253,15 +253,15 @@ public sealed class DefinitionUpdateService
             // Undoing in reverse restores the manifest and signature first.
             foreach (string name in committed.AsEnumerable().Reverse())
             {
-                // "backup" is the staged path; its ".absent" or ".backup" sibling tells which
+                // The staged path's ".absent" or ".backup" sibling tells which
                 // restore applies.
-                string live = Path.Combine(_folder, name), backup = Path.Combine(stage, name);
+                string live = Path.Combine(_folder, name), staged = Path.Combine(stage, name);
                 try
                 {
                     // Restore signed bytes from the backup set, never from whatever the
                     // failed install later wrote at the same path.
-                    if (File.Exists(backup + ".absent")) File.Delete(live);
-                    else if (File.Exists(backup + ".backup")) File.Copy(backup + ".backup", live, overwrite: true);
+                    if (File.Exists(staged + ".absent")) File.Delete(live);
+                    else if (File.Exists(staged + ".backup")) File.Copy(staged + ".backup", live, overwrite: true);
                 }
                 catch (IOException) { }
             }

@@ -95,15 +95,15 @@ public static class LinuxDefinitions
         // can supply both folders.
         string sys = systemDir ?? SystemDir;
         string user = userDir ?? Path.Combine(AppPaths.DataDir, "Definitions");
-        long? system = Sequence(sys);
-        long? local = Sequence(user);
-        if (system is null && local is null)
+        long? systemSequence = Sequence(sys);
+        long? userSequence = Sequence(user);
+        if (systemSequence is null && userSequence is null)
         {
             return null;
         }
         // -1 stands for a missing manifest. Example: system 41 and user 42 load the user folder,
         // 42 and 42 load the system folder, and user 5 with no system manifest loads the user
         // folder.
-        return (local ?? -1L) > (system ?? -1L) ? user : sys;
+        return (userSequence ?? -1L) > (systemSequence ?? -1L) ? user : sys;
     }
 }

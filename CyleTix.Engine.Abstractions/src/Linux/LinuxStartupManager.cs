@@ -286,15 +286,15 @@ public sealed class LinuxStartupManager : IStartupManager
             File.Delete(userPath);
             return (true, item.Label + " will start at login again.");
         }
-        var n = new Dictionary<string, string?>
+        var changes = new Dictionary<string, string?>
         {
             ["Hidden"] = null, ["X-GNOME-Autostart-enabled"] = null,
             [DisabledMarker] = null, [OverrideMarker] = null,
         };
         // Hidden=true with no DisabledMarker was set by the file itself, or by an override whose
         // packaged entry is gone. Writing Hidden=false keeps it explicitly on.
-        if (DesktopEntry.IsTrue(d, "Hidden") && !d.ContainsKey(DisabledMarker)) n["Hidden"] = "false";
-        AppPaths.WriteAtomic(userPath, Encoding.UTF8.GetBytes(DesktopEntry.SetKeys(userTxt, n)));
+        if (DesktopEntry.IsTrue(d, "Hidden") && !d.ContainsKey(DisabledMarker)) changes["Hidden"] = "false";
+        AppPaths.WriteAtomic(userPath, Encoding.UTF8.GetBytes(DesktopEntry.SetKeys(userTxt, changes)));
         return (true, item.Label + " will start at login again.");
     }
 }

@@ -236,5 +236,5 @@ public static class LinuxSystemCleanup
     /// On success the generic message is replaced with item-specific text. A failure message passes
     /// through unchanged.
     /// </summary>
-    private static (bool, string) Done((bool ok, string msg) r, string ok) => r.ok ? (true, ok) : r;
+    private static (bool, string) Done((bool ok, string msg) r, string successMessage) => r.ok ? (true, successMessage) : r;
 }

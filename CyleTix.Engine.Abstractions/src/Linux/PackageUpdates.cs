@@ -5,7 +5,7 @@ namespace CyleTix.Engine.Abstractions.Linux;
 
 /// <summary>
 /// Package-update awareness. Not <c>#if</c>-guarded; the type is shared. Applying
-/// updates happens through the desktop's own updater (strategy §6 — no pkexec, no
+/// updates happens through the desktop's own updater (no pkexec, no
 /// install, no sudo).
 ///
 /// WHY "LIKELY" AND NOT "VULNERABLE": we compare the installed version to the

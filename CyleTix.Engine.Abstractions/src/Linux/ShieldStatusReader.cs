@@ -198,10 +198,8 @@ public static class ShieldStatusReader
             .ConfigureAwait(false);
         // A failure passes the pkexec message through unchanged. On success a fixed sentence is
         // used, and any verb other than "start" reads as stopped.
-        bool ok2 = result.ok;
-        string message = result.message;
-        return ok2
+        return result.ok
             ? (true, verb == "start" ? "The real-time shield service was started." : "The real-time shield service was stopped.")
-            : (false, message);
+            : (false, result.message);
     }
 }

@@ -408,7 +408,7 @@ public sealed class ProtectionHost : IDisposable
             or ProtectionEventKind.QuarantineFailed or ProtectionEventKind.RansomwareSuspected;
         if (notify || e.Kind == ProtectionEventKind.VolumeMounted)
         {
-            // Help windows (§3.3): threats get a window that says what is wrong and what
+            // Help windows: threats get a window that says what is wrong and what
             // CyleTix did about it — not a generic desktop notification.
             var title = e.Kind switch
             {
@@ -526,10 +526,10 @@ public sealed class ProtectionHost : IDisposable
                 $"Scheduled scan found {Path.GetFileName(f.Path)} ({f.Detection})"
                 + (done ? " — moved to the Vault." : ".")));
         }
-        var done2 = $"Scheduled {sched.Kind} scan finished: {summary.FilesScanned:N0} files, "
-                    + $"{summary.Threats} threat(s), {quarantined} quarantined.";
-        _log("Schedule", done2);
-        // The last completed run is the user's evidence that the schedule works (§G):
+        var finishedMessage = $"Scheduled {sched.Kind} scan finished: {summary.FilesScanned:N0} files, "
+                              + $"{summary.Threats} threat(s), {quarantined} quarantined.";
+        _log("Schedule", finishedMessage);
+        // The last completed run is the user's evidence that the schedule works:
         // the UI shows it on the Scans card.
         File.WriteAllText(Path.Combine(_dataDir, "last-scheduled-scan.json"),
             JsonSerializer.Serialize(new
@@ -549,7 +549,7 @@ public sealed class ProtectionHost : IDisposable
     }
 
     // -------------------------------------------------
-    // Automatic definition updates (roadmap §6.4)
+    // Automatic definition updates
     // -------------------------------------------------
 
     private async Task CheckDefinitionsIfDueAsync()

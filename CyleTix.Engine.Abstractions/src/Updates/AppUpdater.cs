@@ -342,14 +342,14 @@ public sealed class AppUpdater
             var staged = Path.Combine(Path.GetDirectoryName(runningAppPath)!, ".CyleTix-update.app");
             // A staged copy left by an earlier attempt is removed, so the copy starts from empty.
             if (Directory.Exists(staged)) Directory.Delete(staged, true);
-            var (c, _, copyErr) = Run("/usr/bin/ditto", bundle, staged);
-            if (c != 0)
+            var (copyCode, _, copyErr) = Run("/usr/bin/ditto", bundle, staged);
+            if (copyCode != 0)
                 return (false, "Could not copy the update (" + copyErr.Trim() +
                               "). Install it from the downloaded disk image instead.");
 
             // Verify the COPY too, not just the image it came from.
-            var (ok2, d2) = VerifyAppBundle(staged);
-            if (!ok2) { Directory.Delete(staged, true); return (false, "Copied update failed verification: " + d2); }
+            var (copyOk, copyDetail) = VerifyAppBundle(staged);
+            if (!copyOk) { Directory.Delete(staged, true); return (false, "Copied update failed verification: " + copyDetail); }
 
             // The backup name carries a UTC timestamp to the second, so successive updates keep
             // separate backups.
