@@ -224,9 +224,9 @@ public sealed class SmokeRunner
             var threatFound = summary != null
                               && summary.Infected.Any(r => r.Path == threatPath)
                               && _vm.Scan.Threats.Any(t => t.FullPath == threatPath);
-            var cleanCount = summary != null
-                             && summary.Results.Any(r => r.Path.EndsWith("clean-readme.txt")
-                                                         && r.Verdict == ScanVerdict.Clean);
+            var cleanFileClean = summary != null
+                                 && summary.Results.Any(r => r.Path.EndsWith("clean-readme.txt")
+                                                             && r.Verdict == ScanVerdict.Clean);
             Step(standardFixture ? "scan-detects-test-file" : "scan-detects-TestMarker",
                 threatFound || preempted,
                 preempted
@@ -234,7 +234,7 @@ public sealed class SmokeRunner
                     : summary is null ? "scan did not run"
                       : string.Join("; ", summary.Infected.Select(r => $"{Path.GetFileName(r.Path)} = {r.Detection}"))
                         + (_vm.Services.EngineIsTest ? " (test engine)" : ""));
-            Step("scan-clean-file-clean", cleanCount,
+            Step("scan-clean-file-clean", cleanFileClean,
                  summary is null ? "scan did not run"
                      : $"{summary.FilesScanned} file(s) scanned: "
                        + string.Join("; ", summary.Results.Select(r => $"{Path.GetFileName(r.Path)} = {r.Verdict}")));
@@ -308,7 +308,7 @@ public sealed class SmokeRunner
             var manualBack = File.Exists(manual)
                              && _vm.Services.Vault.List().All(i => i.Id != manualItem?.Id);
             Step("vault-manual-add-and-restore",
-                 refusedFolder && gone && manualItem?.Detection == "Added by user" && manualBack,
+                 refusedFolder && gone && manualItem?.Detection == QuarantineViewModel.ManualDetection && manualBack,
                  $"folder refused={refusedFolder}, moved into vault={gone}, restored={manualBack}");
             File.Delete(manual);
 

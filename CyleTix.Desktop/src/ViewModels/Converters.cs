@@ -3,7 +3,7 @@ using Avalonia.Media;
 
 namespace CyleTix.Desktop.ViewModels;
 
-public static class Brushes2
+public static class RiskBrushes
 {
     /// <summary>
     /// True gives amber, false green; each conversion parses a new brush.

@@ -171,8 +171,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
         // the protection score and what is on it
         var rt = _main.ProtectionStatus;
-        var realtimeOn = realtime;
-        if (realtimeOn)
+        if (realtime)
         {
             RealtimePill = "Real-time On";
             RealtimeBrush = Brush.Parse("#1D9E75");
@@ -187,7 +186,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         RealtimeText = _main.ShieldOn
             ? $"The CyleTix shield service protects the whole system ({shield.ModeText})"
               + $" · {shield.Scanned:N0} files scanned · {shield.Detections:N0} detection(s)."
-            : realtimeOn
+            : realtime
                 ? $"Real-time protection is watching {rt!.WatchedFolders.Count} location(s)"
                   + (OperatingSystem.IsLinux() ? " with inotify (this user's folders only)" : rt.Host == "agent" ? " in the background" : "")
                   + $" · {rt.ThreatsBlocked} threat(s) blocked."
@@ -203,7 +202,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         if (defs is null) score -= 15;
         // The cap means 3 or more open threats all cost the same 30 points.
         score -= System.Math.Min(30, 10 * openThreats);
-        if (!realtimeOn)
+        if (!realtime)
         {
             var extra = (rt?.RansomwareOn == true) ? 1 : 0;
             extra += (rt?.VolumeWatchOn == true) ? 1 : 0;
@@ -216,7 +215,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         ScoreText = Score.ToString();
 
         ProtectionLine =
-            (realtimeOn ? "Real-time ✓" : "Real-time ✗") + "   "
+            (realtime ? "Real-time ✓" : "Real-time ✗") + "   "
             + (rt?.RansomwareOn == true ? "Ransomware ✓" : "Ransomware ✗") + "   "
             + (rt?.VolumeWatchOn == true ? "USB ✓" : "USB ✗") + "   "
             + (S.Settings.ThreatCloudEnabled ? "Threat Cloud ✓" : "Threat Cloud ✗") + "   "

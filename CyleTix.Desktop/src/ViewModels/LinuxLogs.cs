@@ -3,7 +3,7 @@ using CyleTix.Engine.Abstractions.Linux;
 
 namespace CyleTix.Desktop.ViewModels;
 
-/// <summary>Wiersze dziennika na Linuksie w tym samym modelu co Windowsowy Dziennik zdarzeń.</summary>
+/// <summary>Log rows on Linux, in the same model as the Windows Event Log.</summary>
 public static class LinuxLogs
 {
     /// <summary>
@@ -57,7 +57,7 @@ public static class LinuxLogs
         return rows;
     }
 
-    /// <summary>Wycina stałe prefiksy systemowe ("2026-07-01T08:12:31+02:00 laptop cyletix-shield[812]: ") i bierze resztę jako treść zdarzenia.</summary>
+    /// <summary>Cuts off the fixed system prefix ("2026-07-01T08:12:31+02:00 laptop cyletix-shield[812]: ") and takes the rest as the event's message.</summary>
     public static IReadOnlyList<(DateTimeOffset Time, string Message)> ParseJournal(string text)
     {
         var rows = new List<(DateTimeOffset, string)>();

@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CyleTix.Desktop.ViewModels;
 
-/// <summary>Pozycja w pasku bocznym: klucz, tytuł, ikona (geometria path) i strona-model.</summary>
+/// <summary>A sidebar entry: key, title, icon (path geometry) and page view model.</summary>
 public sealed partial class NavItem : ObservableObject
 {
     public NavItem(string key, string title, string icon, ViewModelBase page)

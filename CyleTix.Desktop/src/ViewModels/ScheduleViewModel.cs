@@ -7,7 +7,7 @@ using CyleTix.Engine.Abstractions.Settings;
 
 namespace CyleTix.Desktop.ViewModels;
 
-/// <summary>Cykliczne skanowanie: częstotliwość, rodzaj, dzień i godzina uruchomienia.</summary>
+/// <summary>Scheduled scan: frequency, kind, day and time of the run.</summary>
 public sealed partial class ScheduleViewModel : ViewModelBase
 {
     private AppServices S => _main.Services;

@@ -5,7 +5,7 @@ namespace CyleTix.Desktop.ViewModels;
 
 public sealed partial class SystemCleanupRow : ObservableObject
 {
-    public SystemCleanupRow(SystemCleanupItem i) { Item = i; }
+    public SystemCleanupRow(SystemCleanupItem item) { Item = item; }
 
     public SystemCleanupItem Item { get; }
 

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CyleTix.Desktop.ViewModels;
 
-/// <summary>Podstawa każdej podstrony: może przy pokazaniu dociągnąć świeże dane (Task, żeby czekać na odczyt).</summary>
+/// <summary>The base of every page: it may load fresh data when shown (a Task, so the read can be awaited).</summary>
 public abstract class ViewModelBase : ObservableObject
 {
     /// <summary>

@@ -215,9 +215,9 @@ public sealed partial class WebViewModel : ViewModelBase
             }
             // Reached when the filter needs approval, the native layer is unavailable, switching
             // the filter failed, or hosts-file blocks remain to be removed.
-            var (ok2, detail2) = await _hosts.ApplyWithAdminPromptAsync(domains);
-            Message = detail2;
-            S.Log.Write("Web", (ok2 ? "Applied: " : "Not applied: ") + detail2);
+            var (hostsOk, hostsDetail) = await _hosts.ApplyWithAdminPromptAsync(domains);
+            Message = hostsDetail;
+            S.Log.Write("Web", (hostsOk ? "Applied: " : "Not applied: ") + hostsDetail);
         }
         finally
         {

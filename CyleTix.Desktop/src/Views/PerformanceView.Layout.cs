@@ -151,11 +151,11 @@ public partial class PerformanceView : UserControl
         analyze.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
         actions.Children.Add(analyze);
 
-        // Clean and confirm both run CleanJunkCommand. Only one of them is visible at a time,
-        // depending on IsConfirmingClean.
+        // Clean and confirm both run CleanCommand. Only one of them is visible at a time,
+        // depending on ConfirmClean.
         var clean = LocalizedButton("scan.result.clean", "primary", "CleanCommand");
         clean.Bind(Visual.IsVisibleProperty, new Binding("!ConfirmClean"));
-        // Clean is gated on HasJunk alone, while confirm is gated on IsBusy.
+        // Clean is gated on CanClean alone, while confirm is gated on IsBusy.
         clean.Bind(InputElement.IsEnabledProperty, new Binding("CanClean"));
         actions.Children.Add(clean);
 
@@ -190,7 +190,7 @@ public partial class PerformanceView : UserControl
         badge.Classes.Add("pill");
         badge.Classes.Add("solid");
         badge.Bind(Border.BackgroundProperty, new Binding("UpdatesBrush"));
-        // The badge is hidden while UpdatesBadge is null or empty, so an empty pill never shows.
+        // The badge is hidden while UpdatesState is null or empty, so an empty pill never shows.
         badge.Bind(Visual.IsVisibleProperty, new Binding("UpdatesState") { Converter = StringConverters.IsNotNullOrEmpty });
         var badgeText = new TextBlock();
         badgeText.Bind(TextBlock.TextProperty, new Binding("UpdatesState"));
@@ -217,7 +217,7 @@ public partial class PerformanceView : UserControl
         check.Bind(InputElement.IsEnabledProperty, new Binding("!UpdatesBusy"));
         actions.Children.Add(check);
 
-        // The label comes from InstallUpdatesLabel instead of a localization key. The button has
+        // The label comes from UpdaterName instead of a localization key. The button has
         // only a visibility binding and no enabled binding.
         var install = new Button();
         install.Classes.Add("primary");

@@ -15,7 +15,7 @@ public partial class ProtectionView : UserControl
     /// Bindings name no source, so they resolve against the DataContext the row inherits, which is
     /// the bound item, a ModuleRow.
     /// </summary>
-    private static Control BuildRow()
+    private static Control BuildModuleRow()
     {
         var row = new Border();
         row.Classes.Add("row");

@@ -11,7 +11,7 @@ namespace CyleTix.Desktop.Views
             // Loads the AXAML layout; named controls stay unset until this runs.
             InitializeComponent();
             // The protection layers and the recent detections are drawn by the row builders.
-            ModuleList.ItemTemplate = new FuncDataTemplate<ModuleRow>((_, _) => BuildRow());
+            ModuleList.ItemTemplate = new FuncDataTemplate<ModuleRow>((_, _) => BuildModuleRow());
             DetectionList.ItemTemplate = new FuncDataTemplate<DetectionRow>((_, _) => BuildEventRow());
         }
     }

@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
@@ -10,23 +11,23 @@ using CyleTix.Desktop.ViewModels;
 
 namespace CyleTix.Desktop.Views
 {
-    public partial class WebView : Avalonia.Controls.UserControl
+    public partial class WebView : UserControl
     {
         private static Control BuildFilterCheckBox()
         {
-            var current = new CheckBox();
-            current.Bind(Avalonia.Controls.ContentControl.ContentProperty, new Binding(nameof(WebViewModel.CategoryRow.Title)));
-            current.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding(nameof(WebViewModel.CategoryRow.IsBlocked)));
-            current.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("!" + nameof(WebViewModel.CategoryRow.Locked)));
-            current.@Margin = new Avalonia.Thickness(8, 0, 8, 0);
-            current.Bind(Avalonia.Controls.Button.CommandProperty, new Binding("DataContext." + nameof(WebViewModel.CategoriesChangedCommand))
+            var checkBox = new CheckBox();
+            checkBox.Bind(ContentControl.ContentProperty, new Binding(nameof(WebViewModel.CategoryRow.Title)));
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(WebViewModel.CategoryRow.IsBlocked)));
+            checkBox.Bind(InputElement.IsEnabledProperty, new Binding("!" + nameof(WebViewModel.CategoryRow.Locked)));
+            checkBox.Margin = new Thickness(8, 0, 8, 0);
+            checkBox.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(WebViewModel.CategoriesChangedCommand))
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
                     AncestorType = typeof(UserControl)
                 }
             });
-            return current;
+            return checkBox;
         }
     }
 }

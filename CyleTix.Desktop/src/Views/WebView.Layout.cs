@@ -22,7 +22,7 @@ public partial class WebView : UserControl
 {
     /// <summary>
     /// Builds the whole page in code and replaces the view's Content. The services provider is
-    /// passed to every localized value so that ProvideValue can resolve against this view.
+    /// passed to every localized value.
     /// </summary>
     private static void BuildContent(IServiceProvider services, WebView view)
     {
@@ -221,7 +221,7 @@ public partial class WebView : UserControl
         webToggle.Classes.Add("plain");
         webToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("Enabled"));
         AutomationProperties.SetName(webToggle, "Web protection");
-        // The "!" path negates IsLocked, so the switch is disabled while the setting is locked.
+        // The "!" path negates WebLocked, so the switch is disabled while the setting is locked.
         // ShowOnDisabled below lets the locked tooltip still appear in that state.
         webToggle.Bind(InputElement.IsEnabledProperty, new Binding("!WebLocked"));
         Localize(webToggle, ToolTip.TipProperty, "linux.locked");
@@ -287,7 +287,7 @@ public partial class WebView : UserControl
         var categories = new ItemsControl
         {
             Margin = new Thickness(12, 8, 12, 10),
-            ItemTemplate = new FuncDataTemplate<WebViewModel.CategoryRow>((_, _) => BuildCategoryRow(services))
+            ItemTemplate = new FuncDataTemplate<WebViewModel.CategoryRow>((_, _) => BuildCategoryRow())
         };
         categories.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categories"));
 
@@ -339,7 +339,7 @@ public partial class WebView : UserControl
         };
         result.Classes.Add("inset");
         // The result box stays hidden until CheckResult is non-null and non-empty. The dot's
-        // colour comes from CheckResultBrush.
+        // colour comes from CheckBrush.
         result.Bind(Visual.IsVisibleProperty, new Binding("CheckResult") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var checkCard = Card(new StackPanel
@@ -376,7 +376,7 @@ public partial class WebView : UserControl
 
         // Linux system security
         var linuxFirewallButton = OpenFirewallButton();
-        // On Linux the button shows only when CanOpenFirewallSettings is true. The button in
+        // On Linux the button shows only when CanOpenFirewall is true. The button in
         // firewallCard has no such binding.
         linuxFirewallButton.Bind(Visual.IsVisibleProperty, new Binding("CanOpenFirewall"));
 
@@ -455,13 +455,12 @@ public partial class WebView : UserControl
     /// One row of the category list: the category's check box (BuildFilterCheckBox), bound to the
     /// CategoryRow the row inherits as DataContext.
     /// </summary>
-    private static Control BuildCategoryRow(IServiceProvider services)
+    private static Control BuildCategoryRow()
     {
-        var row = new Border
+        return new Border
         {
             Padding = new Thickness(0, 3),
             Child = BuildFilterCheckBox()
         };
-        return row;
     }
 }
