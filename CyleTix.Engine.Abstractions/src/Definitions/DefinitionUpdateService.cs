@@ -213,7 +213,7 @@ public sealed class DefinitionUpdateService
                 // anything over 268,435,456 bytes.
                 if (f.Name.Contains('/') || f.Name.Contains('\\') || f.Name.StartsWith('.')
                     || f.Size <= 0 || f.Size > 256L << 20)
-                    throw new System.IO.InvalidDataException("Invalid file entry in manifest");
+                    throw new InvalidDataException("Invalid file entry in manifest");
                 string target = Path.Combine(stage, f.Name);
                 // A live file matching the signed size and hash is copied instead of downloaded.
                 if (!CopyIfSame(Path.Combine(_folder, f.Name), target, f))
@@ -246,7 +246,7 @@ public sealed class DefinitionUpdateService
             return new UpdateCheckResult(UpdateState.Applied, "Signed definitions installed.",
                 remote, remote, true, signer);
         }
-        catch (Exception ex) when (ex is IOException or System.IO.InvalidDataException
+        catch (Exception ex) when (ex is IOException or InvalidDataException
                                       or HttpRequestException or CryptographicException
                                       or UnauthorizedAccessException or TaskCanceledException)
         {
@@ -322,7 +322,7 @@ public sealed class DefinitionUpdateService
             while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
             {
                 have += read;
-                if (have > f.Size) throw new System.IO.InvalidDataException("Download larger than signed size");
+                if (have > f.Size) throw new InvalidDataException("Download larger than signed size");
                 await output.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
             }
         }
@@ -331,7 +331,7 @@ public sealed class DefinitionUpdateService
         if (have != f.Size || HashFile(dest) != f.Sha256.ToLowerInvariant())
         {
             File.Delete(dest);
-            throw new System.IO.InvalidDataException("Downloaded file failed its SHA-256 check: " + f.Name);
+            throw new InvalidDataException("Downloaded file failed its SHA-256 check: " + f.Name);
         }
     }
 }

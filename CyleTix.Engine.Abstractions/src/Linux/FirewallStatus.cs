@@ -73,7 +73,7 @@ public static class FirewallStatus
         {
             string? unit = unitState("firewalld");
             // A null unit state leaves firewalld's state unknown rather than off.
-            fwd = unit != null ? unit == "active" : (bool?)null;
+            fwd = unit != null ? unit == "active" : null;
             // When the unit does not confirm it is active, firewall-cmd --state decides. A
             // completed run gives true only if it prints exactly "running". A timed-out or null
             // result keeps the unit-based answer.

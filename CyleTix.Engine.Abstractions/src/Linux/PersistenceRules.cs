@@ -23,7 +23,7 @@ public static class PersistenceRules
     /// IgnoreCase applies to every rule built with these options, so "CURL … | SH" matches, and
     /// "-d" and "-D" match alike.
     /// </summary>
-    private const RegexOptions O = RegexOptions.CultureInvariant | RegexOptions.IgnoreCase;
+    private const RegexOptions RuleOptions = RegexOptions.CultureInvariant | RegexOptions.IgnoreCase;
 
     /// <summary>
     /// A program started from a hidden (dot) directory. The directory name is captured
@@ -32,39 +32,39 @@ public static class PersistenceRules
     /// </summary>
     private static readonly Regex HiddenDir = new(
         @"(?<=(^|[\s'""=:;(])(?:/[^\s'""]*?)?)/\.(?<d>[^/\s'""]+)(?=/)",
-        O);
+        RuleOptions);
 
     // A single command line that does something no legitimate persistence entry needs:
     // pipe a download straight into a shell, decode hidden code, or open a network shell.
     private static readonly Regex DownloadToShell =
-        new(@"\b(curl|wget|fetch)\b[^|;&]*\|\s*(sudo\s+)?(ba|da|z|k)?sh\b", O);
+        new(@"\b(curl|wget|fetch)\b[^|;&]*\|\s*(sudo\s+)?(ba|da|z|k)?sh\b", RuleOptions);
     private static readonly Regex DownloadToInterp =
-        new(@"\b(curl|wget)\b[^|;&]*\|\s*(sudo\s+)?(python[0-9.]*|perl|ruby|php)\b", O);
+        new(@"\b(curl|wget)\b[^|;&]*\|\s*(sudo\s+)?(python[0-9.]*|perl|ruby|php)\b", RuleOptions);
     private static readonly Regex Base64Decode =
-        new(@"\bbase64\s+(-d|--decode|-D)\b|\bb64decode\b|\bfrombase64string\b", O);
+        new(@"\bbase64\s+(-d|--decode|-D)\b|\bb64decode\b|\bfrombase64string\b", RuleOptions);
     private static readonly Regex Base64Exec =
         new(@"base64\s+(-d|--decode)[^|;&]*\|\s*(ba|da|z)?sh\b|eval\s+""?\$\(\s*echo\s+[A-Za-z0-9+/=]{20,}",
-            O);
+            RuleOptions);
     private static readonly Regex ReverseShell = new(
         @"\b(nc|ncat|netcat)\b[^;&|]*\s-(e|c)\s|/dev/(tcp|udp)/|\bsocat\b[^;&|]*exec:" +
-        @"|bash\s+-i\s*>&|\bmkfifo\b[^;]*\b(nc|ncat)\b", O);
+        @"|bash\s+-i\s*>&|\bmkfifo\b[^;]*\b(nc|ncat)\b", RuleOptions);
 
     // Wrappers peeled off the start of each command before its program is read.
     // Applied after command separators, so "…; echo x; /tmp/evil" is caught too.
     private static readonly Regex Wrappers =
         new(@"^(?:(?:nohup|exec|sudo|setsid|nice|ionice|timeout\s+\S+|env(?:\s+\w+=\S*)*|" +
-            @"(?:/usr)?(?:/bin/)?(?:ba|da|z)?sh(?:\s+-c)?)\s+|[""'(])+", O);
+            @"(?:/usr)?(?:/bin/)?(?:ba|da|z)?sh(?:\s+-c)?)\s+|[""'(])+", RuleOptions);
     /// <summary>
     /// "&amp;&amp;" and "||" are listed before the single characters so that each splits as one
     /// separator.
     /// </summary>
-    private static readonly Regex Separators = new(@"&&|\|\||[;&|\n]", O);
+    private static readonly Regex Separators = new(@"&&|\|\||[;&|\n]", RuleOptions);
     /// <summary>
     /// The pattern is anchored at the line start, so an assignment matches and a plain read such as
     /// "echo $LD_PRELOAD" does not.
     /// </summary>
     private static readonly Regex LdPreloadExport =
-        new(@"^\s*(export\s+)?LD_PRELOAD\s*=", O | RegexOptions.Multiline);
+        new(@"^\s*(export\s+)?LD_PRELOAD\s*=", RuleOptions | RegexOptions.Multiline);
 
     /// <summary>
     /// Returns every reason found, in a fixed order. An empty or whitespace command gives an empty
@@ -184,7 +184,7 @@ public static class PersistenceRules
         return list;
     }
 
-    private static readonly Regex CronEnv = new(@"^\s*[A-Za-z_][A-Za-z0-9_]*\s*=", O);
+    private static readonly Regex CronEnv = new(@"^\s*[A-Za-z_][A-Za-z0-9_]*\s*=", RuleOptions);
 
     /// <summary>
     /// Systemd unit that would run something from a user-writable place. Only
@@ -250,13 +250,13 @@ public static class PersistenceRules
         // Split(' ') would miscount. A leading "ssh-…"/"ecdsa-…/sk-…" token is the key.
         foreach (string line in lines)
         {
-            if (!Regex.IsMatch(line, @"(^|\s)(ssh-(rsa|ed25519|dss)|ecdsa-sha2-\S+|sk-\S+@openssh\.com)\s", O))
+            if (!Regex.IsMatch(line, @"(^|\s)(ssh-(rsa|ed25519|dss)|ecdsa-sha2-\S+|sk-\S+@openssh\.com)\s", RuleOptions))
                 continue;
             keys++;
             // command= is counted only at the line start or after a comma, the way options are
             // listed. Example: "command=\"/bin/x\" ssh-ed25519 AAAA… u" is one key with a forced
             // command.
-            if (Regex.IsMatch(line, @"(^|,)\s*command=", O)) forced++;
+            if (Regex.IsMatch(line, @"(^|,)\s*command=", RuleOptions)) forced++;
         }
         return (keys, forced);
     }

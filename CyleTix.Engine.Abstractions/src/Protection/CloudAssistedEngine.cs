@@ -9,8 +9,8 @@ namespace CyleTix.Engine.Abstractions.Protection;
 /// "CyleTix.ThreatCloud.Malicious"). Correlates shared SHA-256, nothing else. It only ever upgrades a verdict,
 /// never lessens one, and a lookup failure leaves the local result untouched.
 /// </summary>
-public sealed partial class CloudAssistedEngine :
-    CyleTix.Engine.Abstractions.Engine.IScanEngine
+public sealed class CloudAssistedEngine :
+    IScanEngine
 {
     public const string CloudDetection = "CyleTix.ThreatCloud.Malicious";
 
@@ -23,17 +23,17 @@ public sealed partial class CloudAssistedEngine :
         ".docm", ".xlsm", ".pptm", ".plist", ".webloc", ".terminal", ".action", ".apk"
     };
 
-    private readonly CyleTix.Engine.Abstractions.Engine.IScanEngine _inner;
+    private readonly IScanEngine _inner;
     private readonly ThreatCloudClient _cloud;
     private readonly Func<bool> _enabled;
     private int _checks;
 
-    public CloudAssistedEngine(CyleTix.Engine.Abstractions.Engine.IScanEngine inner, ThreatCloudClient cloud, Func<bool> enabled)
+    public CloudAssistedEngine(IScanEngine inner, ThreatCloudClient cloud, Func<bool> enabled)
     {
         _inner = inner; _cloud = cloud; _enabled = enabled;
     }
 
-    public CyleTix.Engine.Abstractions.Engine.IScanEngine Inner => _inner;
+    public IScanEngine Inner => _inner;
     public ThreatCloudClient Cloud => _cloud;
 
     /// <summary>True for the executable, archive and script types that the cloud is asked about.</summary>
@@ -64,7 +64,7 @@ public sealed partial class CloudAssistedEngine :
     public async Task<FileScanResult> ScanBufferAsync(string displayName, ReadOnlyMemory<byte> content, CancellationToken ct = default)
         => await _inner.ScanBufferAsync(displayName, content, ct).ConfigureAwait(false);
 
-    public async Task<ScanSummary> ScanAsync(IReadOnlyList<string> targets, IProgress<CyleTix.Engine.Abstractions.Engine.ScanProgress>? progress = null,
+    public async Task<ScanSummary> ScanAsync(IReadOnlyList<string> targets, IProgress<ScanProgress>? progress = null,
                                              Action<FileScanResult>? onResult = null, CancellationToken ct = default)
     {
         // Cloud lookups run concurrently with the scan rather than serialised behind it, and we
@@ -84,7 +84,7 @@ public sealed partial class CloudAssistedEngine :
                 {
                     // A faulted or cancelled lookup falls back to the original clean result, so
                     // this continuation never throws and WhenAll below never fails on a lookup.
-                    var result = x.Status == System.Threading.Tasks.TaskStatus.RanToCompletion ? x.Result : r;
+                    var result = x.Status == TaskStatus.RanToCompletion ? x.Result : r;
                     if (result.Verdict == ScanVerdict.Infected)
                     {
                         upgraded.Add(result);

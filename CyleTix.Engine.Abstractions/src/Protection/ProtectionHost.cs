@@ -620,7 +620,7 @@ public sealed class ProtectionHost : IDisposable
                     using var doc = JsonDocument.Parse(line);
                     var root = doc.RootElement;
                     // A missing or non-string field reads as an empty string. For example,
-                    // {"action":"denied","path":"/x/a.app"} gives kind Threat and the message
+                    // {"action":"denied","path":"/x/a.app"} gives kind Detected and the message
                     // "Blocked a.app".
                     string S(string n) => root.TryGetProperty(n, out var p)
                         && p.ValueKind == JsonValueKind.String ? p.GetString()! : "";
@@ -628,7 +628,7 @@ public sealed class ProtectionHost : IDisposable
                     var path = S("path");
                     var det = S("detection");
                     // "quarantined" takes precedence over a ransomware event; "denied" and any
-                    // other action map to Threat.
+                    // other action map to Detected.
                     var kind = action == "quarantined" ? ProtectionEventKind.Quarantined
                         : S("event") == "ransomware" ? ProtectionEventKind.RansomwareSuspected
                         : ProtectionEventKind.Detected;

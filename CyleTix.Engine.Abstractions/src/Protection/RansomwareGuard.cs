@@ -25,7 +25,7 @@ public sealed class RansomwareOptions
     }
 }
 
-public sealed partial class RansomwareGuard : IDisposable
+public sealed class RansomwareGuard : IDisposable
 {
     public static readonly string[] RansomExtensions = [".locked", ".encrypted", ".enc", ".crypt", ".crypted", ".cryptolocker",
         ".wncry", ".wnry", ".wcry", ".locky", ".zepto", ".odin", ".cerber", ".cerber3", ".crysis", ".dharma", ".onion",

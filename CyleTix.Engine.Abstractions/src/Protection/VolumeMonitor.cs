@@ -13,7 +13,7 @@ namespace CyleTix.Engine.Abstractions.Protection;
 /// host can scan on arrival. It never ejects or modifies anything — read-only.
 /// On Windows this is a no-op.
 /// </summary>
-public sealed partial class VolumeMonitor : IDisposable
+public sealed class VolumeMonitor : IDisposable
 {
     public event Action<VolumeInfo>? Mounted;
     public event Action<string>? Unmounted;

@@ -144,7 +144,7 @@ public sealed class QuarantineVault
         // Vault files are removed only after the restored copy has been written.
         File.Delete(DataPath(id));
         File.Delete(MetaPath(id));
-        return new QuarantineActionResult(QuarantineOutcome.Restored, $"Restored.", item, target);
+        return new QuarantineActionResult(QuarantineOutcome.Restored, "Restored.", item, target);
     }
 
     public QuarantineActionResult Delete(string id)
