@@ -101,7 +101,7 @@ public static class L
         code == "en" ? _en : Load(code);
 }
 
-/// <summary>`{L:T Key=...}` markup extension — resolves at XAML-parse time.</summary>
+/// <summary>`{loc:T key}` markup extension — resolves at XAML-parse time.</summary>
 public sealed class T : MarkupExtension
 {
     public string Key { get; set; } = "";

@@ -289,10 +289,10 @@ public sealed class SmokeRunner
             Step("delete-needs-confirm-then-deletes", armed && removed, "");
             }
 
-            // --- user-added quarantine: the picker's "Quarantine File" + vault "Add" paths ---
+            // --- user-added quarantine: the vault's "Add file" path ---
             var manual = Path.Combine(fixture, "untrusted-download.txt");
             File.WriteAllText(manual, "A harmless file the user chose to lock away.");
-            // A folder on that list must be refused, not silently skipped...
+            // A folder must be refused, not silently skipped...
             var refusedFolder = !_vm.Quarantine.AddFilePath(fixture) && Directory.Exists(fixture);
             // ...and a real file lands in the vault as a user-added entry.
             var addedOk = _vm.Quarantine.AddFilePath(manual);

@@ -3,7 +3,7 @@ using CyleTix.Engine.Abstractions.Linux;
 
 namespace CyleTix.Desktop.ViewModels;
 
-/// <summary>Log rows on Linux, in the same model as the Windows Event Log.</summary>
+/// <summary>Log rows on Linux, in the same (time, source, message, kind) shape as the activity log's own rows.</summary>
 public static class LinuxLogs
 {
     /// <summary>
@@ -15,7 +15,7 @@ public static class LinuxLogs
     /// Shield events come first, then journal rows, and the result is not sorted by time. Events
     /// without a time get DateTimeOffset.MinValue.
     /// </summary>
-    public static IEnumerable<(DateTimeOffset Time, string Source, string Message, string Detail)> Rows()
+    public static IEnumerable<(DateTimeOffset Time, string Source, string Message, string Kind)> Rows()
     {
         foreach (var e in ShieldStatusReader.ReadEvents(max: 500))
         {

@@ -86,7 +86,7 @@ public sealed partial class LogsViewModel : ViewModelBase
         var all = All().ToList();
         // This count reads up to 5000 events, but the list uses only 2000, so it can include
         // threats not shown.
-        var detections = S.History.Read(5000)
+        var detections = S.History.Read(CyleTix.Engine.Abstractions.Protection.ProtectionHistory.MaxLines)
             .Count(e => e.Kind is CyleTix.Engine.Abstractions.Protection.ProtectionEventKind.Quarantined
                                 or CyleTix.Engine.Abstractions.Protection.ProtectionEventKind.Detected)
             + (OperatingSystem.IsLinux() ? all.Count(e => e.Source == "Shield") : 0);

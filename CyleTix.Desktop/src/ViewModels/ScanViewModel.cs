@@ -59,8 +59,7 @@ public sealed partial class ScanViewModel : ViewModelBase
     [RelayCommand]
     private async Task Usb()
     {
-        var monitor = new VolumeMonitor();
-        var volumes = monitor.Current();
+        var volumes = new VolumeMonitor().Current();
         if (volumes.Count == 0)
         {
             UsbText = "No USB drive or external disk is connected. Plug one in and try again.";

@@ -16,11 +16,11 @@ public static class Converters
 
     public static readonly IValueConverter Not = new FuncValueConverter<bool, bool>(b => !b);
 
-    /// <summary>Active card is full opacity, others slightly dimmed.</summary>
+    /// <summary>The active entry is full opacity, others slightly dimmed.</summary>
     public static readonly IValueConverter ActiveOpacity = new FuncValueConverter<bool, double>(
         b => b ? 1.0 : 0.78);
 
-    /// <summary>Compact card on/off colors.</summary>
+    /// <summary>On/off colors of the monitoring dot.</summary>
     public static readonly IValueConverter OnOffBrush = new FuncValueConverter<bool, IBrush>(
         on => Brush.Parse(on ? "#1D9E75" : "#D7443E"));
 

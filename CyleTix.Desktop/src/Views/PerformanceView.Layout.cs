@@ -491,7 +491,7 @@ public partial class PerformanceView : UserControl
     {
         var list = new ItemsControl();
         list.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
-        // The template matches only items of type TRow and ignores the item and namespace
+        // The template matches only items of type TRow and ignores the item and name-scope
         // arguments. The built row gets each item through its inherited DataContext, so its
         // bindings use paths relative to the row type.
         list.ItemTemplate = new FuncDataTemplate<TRow>((_, _) => buildRow());

@@ -6,7 +6,7 @@ namespace CyleTix.Desktop.Views
     {
         public PerformanceView()
         {
-            // Loads the markup layout; named controls stay unset until this runs.
+            // Builds the page in code (PerformanceView.Layout.cs); the fields it sets stay unset until this runs.
             InitializeComponent();
         }
     }

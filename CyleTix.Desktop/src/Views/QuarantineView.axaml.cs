@@ -7,7 +7,7 @@ public partial class QuarantineView : UserControl
 {
     public QuarantineView()
     {
-        InitializeComponent(true);
+        InitializeComponent();
         // Runs on each DataContext change, so every view model assigned later also receives
         // PickFile.
         DataContextChanged += (_, _) =>
