@@ -1,13 +1,9 @@
-#pragma warning disable 1591
-
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using CyleTix.Desktop.ViewModels;
-
-
 
 namespace CyleTix.Desktop.Views
 {

@@ -9,8 +9,7 @@ namespace CyleTix.Engine.Abstractions.Protection;
 /// "CyleTix.ThreatCloud.Malicious"). Correlates shared SHA-256, nothing else. It only ever upgrades a verdict,
 /// never lessens one, and a lookup failure leaves the local result untouched.
 /// </summary>
-public sealed class CloudAssistedEngine :
-    IScanEngine
+public sealed class CloudAssistedEngine : IScanEngine
 {
     public const string CloudDetection = "CyleTix.ThreatCloud.Malicious";
 
